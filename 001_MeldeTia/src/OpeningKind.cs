@@ -1,0 +1,11 @@
+namespace MeldeTia
+{
+    /// <summary>
+    /// What kind of opening cuts a wall.
+    /// </summary>
+    public enum OpeningKind
+    {
+        Door,
+        Window,
+    }
+}
