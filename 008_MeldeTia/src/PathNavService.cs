@@ -6,12 +6,18 @@ namespace MeldeTia
     /// <summary>
     /// The walkway navigation the guests route on: the nodes and segments of the scene's path network,
     /// a route being the shortest chain of segments between the nodes nearest its two ends. Nodes
-    /// marked non-navigable are left out, so guests neither go to them nor pass through them.
+    /// marked non-navigable are left out, so guests neither go to them nor pass through them. A route
+    /// ends at the point asked for: the leg from the last node to a goal off the nodes, and from a start
+    /// off the walkways to the first node, goes through the scene's <see cref="WorldNavigation"/>
+    /// pathfinder, so it keeps to the walls and goes in and out by a door.
     /// </summary>
     public class PathNavService : MonoBehaviour
     {
         [Tooltip("The path tool whose network the guests walk. Auto-found if empty.")]
         [SerializeField] private PathToolController paths;
+
+        [Tooltip("The pathfinder that walks the legs off the walkways. Auto-found if empty.")]
+        [SerializeField] private WorldNavigation navigation;
 
         /// <summary>The enabled service, or null.</summary>
         public static PathNavService Active { get; private set; }
@@ -27,6 +33,7 @@ namespace MeldeTia
         private void Awake()
         {
             if (paths == null) paths = FindFirstObjectByType<PathToolController>();
+            if (navigation == null) navigation = FindFirstObjectByType<WorldNavigation>();
         }
 
         private void OnEnable() => Active = this;
@@ -56,8 +63,10 @@ namespace MeldeTia
 
         /// <summary>
         /// The node positions along the shortest chain of segments from the node nearest
-        /// <paramref name="from"/> to the node nearest <paramref name="to"/>; no points when the
-        /// two are not joined.
+        /// <paramref name="from"/> to the node nearest <paramref name="to"/>, then on to
+        /// <paramref name="to"/> itself where it is not that node, and led in from
+        /// <paramref name="from"/> where it is off the walkways; no points when the two nodes are
+        /// not joined or the pathfinder cannot walk a leg.
         /// </summary>
         public PathRequest RequestRoute(Vector3 from, Vector3 to)
         {
@@ -70,12 +79,44 @@ namespace MeldeTia
                 {
                     for (PathNode n = goal; n != null; n = previous.TryGetValue(n, out PathNode p) ? p : null)
                         route.Insert(0, n.Position);
+                    bool offWalkway = navigation == null || !navigation.OnPath(Mathf.FloorToInt(from.x), Mathf.FloorToInt(from.z));
+                    List<Vector3> head = offWalkway ? Leg(from, start.Position) : new List<Vector3>();
+                    List<Vector3> tail = to.Equals(goal.Position) ? new List<Vector3>() : Leg(to, goal.Position);
+                    if (head == null || tail == null)
+                    {
+                        route.Clear();
+                    }
+                    else
+                    {
+                        tail.Reverse();
+                        route.InsertRange(0, head);
+                        route.AddRange(tail);
+                    }
                 }
             }
 
             var request = new PathRequest();
             request.Complete(route);
             return request;
+        }
+
+        /// <summary>
+        /// The ground cells the pathfinder walks from <paramref name="point"/> to the cell of
+        /// <paramref name="node"/>, beginning at the point itself and leaving the node's cell out;
+        /// null when it finds no way. The search starts at the point, so a point shut in by walls
+        /// fails at once rather than after the whole area. Without a pathfinder the leg is straight.
+        /// </summary>
+        private List<Vector3> Leg(Vector3 point, Vector3 node)
+        {
+            if (navigation == null) return new List<Vector3> { point };
+            navigation.RebuildIfDirty();
+            int ground = navigation.Graph.GroundLevel;
+            List<Vector3> leg = navigation.Pathfinder.FindPath(
+                navigation.CellOf(point.x, ground, point.z), navigation.CellOf(node.x, ground, node.z));
+            if (leg == null) return null;
+            if (leg.Count > 1) leg.RemoveAt(leg.Count - 1);
+            leg[0] = point;
+            return leg;
         }
 
         private PathNode Nearest(Vector3 point) => Network?.FindNearestNode(point, float.MaxValue, n => !n.NonNavigable);

@@ -164,10 +164,12 @@ namespace MeldeTia.Tests
         }
 
         [Fact]
-        public void GuestsComeInUseWhatTheyNeedWanderLeaveAndGo()
+        public void GuestsComeInByTheDoorUseWhatTheyNeedAtItWanderLeaveAndGo()
         {
             Building house = Find<BuildToolController>().ActiveBuilding;
             Walls.Loop(house.Walls, Floor, (236, -4), (244, -4), (244, 4), (236, 4));
+            var door = new WallOpening(new Vector3(244f, Floor, 0f), 1f, 0f, 2.1f, Vector3.forward, 0);
+            house.Openings.Add(door);
             GameHost.RunFrames(1);
             Assert.True(house.PlacedObjects.Add(new PlacedObject(0, new Vector3Int(239, Floor, -1), 0, Vector3.zero, false)));
             PathNetwork paths = Find<PathToolController>().Network;
@@ -180,29 +182,49 @@ namespace MeldeTia.Tests
             Assert.False(Find<PathNavService>().RequestRoute(new Vector3(254f, Floor, 0f), new Vector3(244f, Floor, 0f)).HasPath);
             middle.NonNavigable = false;
 
-            CharacterAgent guest = null;
-            for (int i = 0; i < 400 && guest == null; i++)
+            var seen = new HashSet<CharacterAgent>();
+            // The next guest to come, made to need a rest; whether it rests, how far from the use point, whether it left.
+            (bool used, float fromUsePoint, bool left) NextGuestRests(int frames)
             {
-                GameHost.RunFrames(1);
-                guest = Find<CharacterAgent>();
+                CharacterAgent guest = null;
+                for (int i = 0; i < 400 && guest == null; i++)
+                {
+                    GameHost.RunFrames(1);
+                    guest = Object.FindObjectsByType<CharacterAgent>(FindObjectsSortMode.None).FirstOrDefault(a => !seen.Contains(a));
+                }
+
+                Assert.NotNull(guest);
+                seen.Add(guest);
+                Assert.True((guest.transform.position - new Vector3(254f, Floor, 0f)).magnitude < 1f);
+                var needs = guest.GetComponent<CharacterNeeds>();
+                NeedDef rest = needs.TrackedNeeds[0];
+                needs.Satisfy(rest, -1f);
+                Assert.Equal(0f, needs.Get(rest));
+                for (int i = 0; i < frames && guest != null; i++)
+                {
+                    Vector3 at = guest.transform.position;
+                    GameHost.RunFrames(1);
+                    if (guest != null && needs.Get(rest) > 0.5f)
+                    {
+                        Vector3 usePoint = InteractableRegistry.FindNearest(rest, at).UsePosition;
+                        return (true, new Vector2(at.x - usePoint.x, at.z - usePoint.z).magnitude, false);
+                    }
+                }
+
+                return (false, 0f, guest == null);
             }
 
-            Assert.NotNull(guest);
-            Assert.True((guest.transform.position - new Vector3(254f, Floor, 0f)).magnitude < 1f);
-            var needs = guest.GetComponent<CharacterNeeds>();
-            NeedDef rest = needs.TrackedNeeds[0];
-            needs.Satisfy(rest, -1f);
-            Assert.Equal(0f, needs.Get(rest));
-
-            bool used = false;
-            for (int i = 0; i < 6000 && guest != null; i++)
-            {
-                GameHost.RunFrames(1);
-                used |= guest != null && needs != null && needs.Get(rest) > 0.5f;
-            }
-
+            foreach (CharacterAgent before in Object.FindObjectsByType<CharacterAgent>(FindObjectsSortMode.None)) seen.Add(before);
+            (bool used, float fromUsePoint, _) = NextGuestRests(6000);
             Assert.True(used);
-            Assert.True(guest == null);
+            Assert.True(fromUsePoint < 1f);
+
+            // With the only door gone the sofa is shut in: the guest wanders and leaves without it.
+            house.Openings.Remove(door);
+            foreach (CharacterAgent before in Object.FindObjectsByType<CharacterAgent>(FindObjectsSortMode.None)) seen.Add(before);
+            (bool usedShut, _, bool left) = NextGuestRests(6000);
+            Assert.False(usedShut);
+            Assert.True(left);
         }
 
         [Fact]
