@@ -41,8 +41,8 @@ namespace MeldeTia.Player
             camera.AddComponent<Camera>();
             CameraController cameraController = camera.AddComponent<CameraController>().With("targetCamera", camera.GetComponent<Camera>());
             camera.AddComponent<CameraInput>().With("cameraController", cameraController);
-            camera.transform.position = new Vector3(0f, GroundHeight + 30f, -30f);
-            camera.transform.rotation = Quaternion.LookRotation(new Vector3(0f, -30f, 30f), Vector3.up);
+            // The controller orbits its object's starting position, so the object starts at the focal point on the ground.
+            camera.transform.position = new Vector3(0f, GroundHeight, 0f);
 
             NewObject("Terrain").AddComponent<TerrainController>()
                 .With("config", new TerrainConfig { maxLevel = 6 }
@@ -52,7 +52,8 @@ namespace MeldeTia.Player
                 .With("playableArea", new TerrainPlayableArea { enabled = true, flatHeight = GroundHeight, size = new Vector2(AreaSize, AreaSize) })
                 .With("editData", ScriptableObject.CreateInstance<TerrainEditData>())
                 .With("material", new Material(Shader.Find("MeldeTia/Terrain")))
-                .With("layers", TerrainLayers());
+                .With("layers", TerrainLayers())
+                .With("grassScatter", EngineHost.ComputeShaderAsset("TerrainGrassScatter"));
 
             NewObject("Water").AddComponent<WaterController>().With("seaLevel", SeaLevel);
 

@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine, written for this project: a compute shader asset; dispatches run nothing.
-// None is ever made here (the game's compute shaders are not written), so the game's checks for a missing
-// one always take that path.
+// Stand-in for the Unity engine, written for this project: a compute shader asset, blank (the game's kernels
+// are GPU work and are not written): bindings are taken and dispatches compute nothing.
 namespace UnityEngine
 {
     public sealed class ComputeShader : Object

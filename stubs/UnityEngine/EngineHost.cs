@@ -15,6 +15,9 @@ namespace UnityEngine
         /// <summary>What Resources.Load returns for the path; a GameObject here is a prefab.</summary>
         public static void RegisterResource(string path, Object asset) => Resources.Register(path, asset);
 
+        /// <summary>A compute shader asset for the scene to reference, blank as every shader here is.</summary>
+        public static ComputeShader ComputeShaderAsset(string name) => new ComputeShader { name = name };
+
         /// <summary>Tears the world down: every object, coroutines, time and device state.</summary>
         public static void Reset()
         {

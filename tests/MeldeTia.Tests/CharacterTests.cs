@@ -46,6 +46,7 @@ namespace MeldeTia.Tests
             float Field(string name) => Reflect.Field<float>(camera, name);
 
             Vector3 start = Focus();
+            Assert.Equal(Floor, start.y);
             Drive.Hold("w", 20);
             float slow = Focus().z - start.z;
             Assert.True(slow > 1f);

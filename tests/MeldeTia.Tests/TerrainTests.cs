@@ -89,6 +89,7 @@ namespace MeldeTia.Tests
             TerrainChunk chunk = Quadtree.SelectedNodes.Single(n => Covers(n, x, z));
             Assert.Equal(_config.NodeSize(_config.maxLevel), chunk.Size);
             Assert.All(Quadtree.SelectedNodes, n => Assert.True(n.HeightReady));
+            Assert.True(chunk.HasGrass && chunk.GrassReady);
 
             int res = _config.nodeResolution;
             float step = chunk.Size / (res - 1);
