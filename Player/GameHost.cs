@@ -1,4 +1,6 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace MeldeTia.Player
@@ -37,6 +39,27 @@ namespace MeldeTia.Player
             Button button = GameObject.Find(name)?.GetComponent<Button>();
             if (button == null) Debug.LogWarning("click: no button '" + name + "'");
             else button.onClick.Invoke();
+            RunFrames(1);
+        }
+
+        /// <summary>
+        /// A UI drag: the pointer goes to that point of the named object's rectangle (x and y from 0 to 1, from
+        /// its bottom left; the name may be a parent/child path), the object's press and then its drag handler
+        /// are told, as the event system would, and the frame runs on.
+        /// </summary>
+        public static void Drag(string name, float x, float y)
+        {
+            RectTransform rect = GameObject.Find(name)?.transform as RectTransform;
+            if (rect == null) Debug.LogWarning("drag: no object '" + name + "'");
+            else
+            {
+                Vector2 point = EngineHost.ScreenPoint(rect, new Vector2(x, y));
+                Mouse.current.MoveTo(point);
+                var pointer = new PointerEventData(EventSystem.current) { position = point };
+                rect.GetComponent<IPointerDownHandler>()?.OnPointerDown(pointer);
+                rect.GetComponent<IDragHandler>()?.OnDrag(pointer);
+            }
+
             RunFrames(1);
         }
     }

@@ -10,7 +10,9 @@ namespace MeldeTia.Player
     /// Plays an input script, one command a line, on the stand-in's devices:
     /// frames N | mouse X Y | press B | release B (left, right, middle) | scroll N |
     /// key down K | key up K | key tap K (K the control name without "Key": g, leftShift, digit1, escape) |
-    /// click NAME (the Button of the UI object so named, e.g. Btn_Wall; the name may hold spaces).
+    /// click NAME (the Button of the UI object so named, e.g. Btn_Wall; the name may hold spaces) |
+    /// drag NAME X Y (presses and drags the UI object so named, or a path such as Opt_Sat/Slider, at X, Y from 0
+    /// to 1 from its bottom left).
     /// Blank lines and lines starting with # are skipped.
     /// </summary>
     internal static class InputScript
@@ -55,6 +57,9 @@ namespace MeldeTia.Player
                     return true;
                 case "click" when w.Length >= 2:
                     GameHost.Click(string.Join(" ", w, 1, w.Length - 1));
+                    return true;
+                case "drag" when w.Length >= 4:
+                    GameHost.Drag(string.Join(" ", w, 1, w.Length - 3), Number(w[w.Length - 2]), Number(w[w.Length - 1]));
                     return true;
                 default:
                     return false;

@@ -5,7 +5,7 @@ namespace MeldeTia
 {
     /// <summary>
     /// Gives the display height of every wall when walls are lowered to let the player see in. The height
-    /// depends on the current <see cref="WallCutawayMode"/> and on the camera — in <c>Facing</c> mode a wall
+    /// depends on the current <see cref="WallCutawayMode"/> and on the camera — in <c>Angle</c> mode a wall
     /// on the viewed floor is lowered only when its outward side faces the camera.
     /// </summary>
     public class WallCutaway

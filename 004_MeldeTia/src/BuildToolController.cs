@@ -737,7 +737,7 @@ namespace MeldeTia
 				_activeTool?.OnCancel();
 			}
 
-			// Resolving an interior region's prompt (T-16): I = Interior, E = Exterior.
+			// Resolving an interior region's prompt (T-16): I = Interior, E = Courtyard.
 			if (_rooms.PendingClassification != null)
 			{
 				if (keyboard.iKey.wasPressedThisFrame) _rooms.ResolvePending(RoomKind.Interior);

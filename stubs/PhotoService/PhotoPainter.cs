@@ -33,6 +33,8 @@ namespace PhotoService
         private static byte[] Paint(int seed, int width, int height)
         {
             var random = new Random(seed);
+            // Random drops the seed's sign, so a negative seed starts one draw further on and gives its own picture.
+            if (seed < 0) random.Next();
             var rgb = new byte[width * height * 3];
             PaintBackground(random, rgb, width, height);
             int shapes = 3 + random.Next(5);

@@ -18,6 +18,18 @@ namespace UnityEngine
         /// <summary>A compute shader asset for the scene to reference, blank as every shader here is.</summary>
         public static ComputeShader ComputeShaderAsset(string name) => new ComputeShader { name = name };
 
+        /// <summary>
+        /// Where a point of the rectangle lies on the screen, given from its bottom left in fractions of its
+        /// size (every canvas here is a screen-space overlay, whose world units are pixels).
+        /// </summary>
+        public static Vector2 ScreenPoint(RectTransform rect, Vector2 fraction)
+        {
+            rect.Sync();
+            Rect area = rect.Rectangle;
+            Vector3 world = rect.TransformPoint(new Vector3(area.x + area.width * fraction.x, area.y + area.height * fraction.y, 0f));
+            return new Vector2(world.x, world.y);
+        }
+
         /// <summary>Tears the world down: every object, coroutines, time and device state.</summary>
         public static void Reset()
         {

@@ -114,11 +114,15 @@ namespace UnityEngine
 
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
 
+        /// <summary>The object of that name; a name with '/' is a path, its last parts the object and its parents.</summary>
         public static GameObject Find(string name)
         {
+            string[] path = name.Split('/');
             foreach (Object o in Runtime.LiveObjects(typeof(GameObject)))
             {
-                if (o.name == name) return (GameObject)o;
+                int part = path.Length - 1;
+                for (Transform t = ((GameObject)o).transform; part >= 0 && t != null && t.name == path[part]; t = t.parent) part--;
+                if (part < 0) return (GameObject)o;
             }
 
             return null;

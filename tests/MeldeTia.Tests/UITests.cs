@@ -3,7 +3,6 @@ using System.Linq;
 using MeldeTia.GameArea;
 using MeldeTia.Player;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -138,15 +137,15 @@ namespace MeldeTia.Tests
             Color wood = new Color(0.55f, 0.38f, 0.22f);
             Assert.Equal(wood, Swatch);
 
-            Slider("Opt_Val").value = 0.5f;
-            Slider("Opt_Sat").value = 1f;
+            GameHost.Drag("Opt_Val/Slider", 0.5f, 0.5f);
+            GameHost.Drag("Opt_Sat/Slider", 1f, 0.5f);
             Color dark = Color.HSVToRGB(HueOf(wood), 1f, 0.5f);
             Assert.Equal((dark, dark), (_build.PaintColor, Swatch));
             Drive.Click(At(163.5f, 4.5f));
             Assert.True(_build.ActiveBuilding.Surfaces.TryGetFloor(new Vector3Int(163, Floor, 4), out SurfacePaintSystem.PaintedFloor floor));
             Assert.Equal((1, dark), (floor.StyleIndex, floor.Color));
 
-            Slider("Opt_Val").value = 1f;
+            GameHost.Drag("Opt_Val/Slider", 1f, 0.5f);
             GameHost.Click("Btn_Pick");
             Assert.True(_build.PickArmed);
             Drive.Click(At(163.5f, 4.5f));
@@ -169,9 +168,9 @@ namespace MeldeTia.Tests
             GameHost.Click("Btn_Angle Lock: Off");
             Assert.True(_paths.AngleSnap);
             Assert.Equal("Angle Lock: On", GameObject.Find("Btn_Angle Lock: Off").GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
-            Slider("Opt_Angle").value = 30f;
-            Slider("Opt_Size").value = 3f;
-            Assert.Equal((30f, 3f), (_paths.AngleStep, _paths.CurrentWidth));
+            GameHost.Drag("Opt_Angle/Slider", 1f, 0.5f);
+            GameHost.Drag("Opt_Size/Slider", 0f, 0.5f);
+            Assert.Equal((90f, 0.5f), (_paths.AngleStep, _paths.CurrentWidth));
         }
 
         [Fact]
@@ -179,20 +178,21 @@ namespace MeldeTia.Tests
         {
             GameHost.Click("Btn_Building");
             GameHost.Click("Btn_Paint Wall");
-            Slider("Opt_Sat").value = 1f;
-            ColorWheelControl wheel = Object.FindFirstObjectByType<ColorWheelControl>();
-            Vector3 middle = wheel.transform.position;
-            var centre = new Vector2(middle.x, middle.y);
-            PointerEventData Pointer(float x, float y) => new PointerEventData(EventSystem.current) { position = centre + new Vector2(x, y) };
-
-            wheel.OnPointerDown(Pointer(0f, 20f));
+            GameHost.Drag("Opt_Sat/Slider", 1f, 0.5f);
+            GameHost.Drag("ColorWheel", 0.5f, 1f);
             Assert.Equal(0.25f, HueOf(_build.PaintColor), 3);
             Assert.Equal(_build.PaintColor, Swatch);
-            wheel.OnDrag(Pointer(-20f, -20f));
+            GameHost.Drag("ColorWheel", 0f, 0f);
             Assert.Equal(0.625f, HueOf(_build.PaintColor), 3);
             // The dead centre has no angle.
-            wheel.OnDrag(Pointer(0f, 0f));
+            GameHost.Drag("ColorWheel", 0.5f, 0.5f);
             Assert.Equal(0.625f, HueOf(_build.PaintColor), 3);
+
+            GameHost.Drag("ColorWheel", 1f, 0.5f);
+            GameHost.Drag("Opt_Sat/Slider", 0.25f, 0.5f);
+            Color.RGBToHSV(_build.PaintColor, out float hue, out float saturation, out _);
+            Assert.Equal(0f, hue, 3);
+            Assert.Equal(0.25f, saturation, 3);
         }
     }
 }

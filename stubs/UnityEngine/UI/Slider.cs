@@ -1,14 +1,16 @@
 // Stand-in for the Unity UI package, written for this project: a value between a minimum and a maximum.
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     /// <summary>
     /// The value stays clamped to [minValue, maxValue]; a change raises onValueChanged (unless set without
     /// notifying) and moves the fill's and the handle's anchors along x from the left, as the control shows it.
+    /// A press or drag sets the value from the pointer's place along the slider's rectangle.
     /// </summary>
     [RequireComponent(typeof(RectTransform))]
-    public class Slider : Selectable
+    public class Slider : Selectable, IPointerDownHandler, IDragHandler
     {
         private float _minValue;
         private float _maxValue = 1f;
@@ -56,6 +58,16 @@ namespace UnityEngine.UI
         public UnityEvent<float> onValueChanged { get; } = new UnityEvent<float>();
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
+
+        public void OnPointerDown(PointerEventData eventData) => OnDrag(eventData);
+
+        public void OnDrag(PointerEventData eventData)
+        {
+            var rect = (RectTransform)transform;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position, eventData.pressEventCamera, out Vector2 local)) return;
+            Rect area = rect.Rectangle;
+            if (area.width > 0f) value = Mathf.Lerp(_minValue, _maxValue, Mathf.Clamp01((local.x - area.x) / area.width));
+        }
 
         private void Set(float input, bool notify)
         {
