@@ -183,19 +183,18 @@ namespace MeldeTia.Tests
             Assert.False(Find<PathNavService>().RequestRoute(new Vector3(254f, Floor, 0f), new Vector3(244f, Floor, 0f)).HasPath);
             middle.NonNavigable = false;
 
-            var seen = new HashSet<CharacterAgent>();
             // The next guest to come, made to need a rest; whether it rests, how far from the use point, whether it left.
             (bool used, float fromUsePoint, bool left) NextGuestRests(int frames)
             {
+                CharacterAgent[] before = Object.FindObjectsByType<CharacterAgent>(FindObjectsSortMode.None);
                 CharacterAgent guest = null;
                 for (int i = 0; i < 400 && guest == null; i++)
                 {
                     GameHost.RunFrames(1);
-                    guest = Object.FindObjectsByType<CharacterAgent>(FindObjectsSortMode.None).FirstOrDefault(a => !seen.Contains(a));
+                    guest = Object.FindObjectsByType<CharacterAgent>(FindObjectsSortMode.None).FirstOrDefault(a => !before.Contains(a));
                 }
 
                 Assert.NotNull(guest);
-                seen.Add(guest);
                 Assert.True((guest.transform.position - new Vector3(254f, Floor, 0f)).magnitude < 1f);
                 var needs = guest.GetComponent<CharacterNeeds>();
                 NeedDef rest = needs.TrackedNeeds[0];
@@ -215,14 +214,12 @@ namespace MeldeTia.Tests
                 return (false, 0f, guest == null);
             }
 
-            foreach (CharacterAgent before in Object.FindObjectsByType<CharacterAgent>(FindObjectsSortMode.None)) seen.Add(before);
             (bool used, float fromUsePoint, _) = NextGuestRests(6000);
             Assert.True(used);
             Assert.True(fromUsePoint < 1f);
 
             // With the only door gone the sofa is shut in: the guest wanders and leaves without it.
             house.Openings.Remove(door);
-            foreach (CharacterAgent before in Object.FindObjectsByType<CharacterAgent>(FindObjectsSortMode.None)) seen.Add(before);
             (bool usedShut, _, bool left) = NextGuestRests(6000);
             Assert.False(usedShut);
             Assert.True(left);
