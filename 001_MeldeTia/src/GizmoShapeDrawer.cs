@@ -6,18 +6,12 @@ namespace MeldeTia
     // through Gizmos.matrix, so it composes with whatever the caller has done to Gizmos itself.
     public sealed class GizmoShapeDrawer : IShapeDrawer
     {
-        /// <summary>
-        /// Kept so ThickLine can compose its own transform on top of the matrix set here.
-        /// </summary>
-        private Matrix4x4 _matrix = Matrix4x4.identity;
-
         public Color Color { set => Gizmos.color = value; }
 
         public Matrix4x4 Matrix
         {
             set
             {
-                _matrix = value;
                 Gizmos.matrix = value;
             }
         }
@@ -41,7 +35,7 @@ namespace MeldeTia
             // Gizmos has no thick line: a flat cube on the segment, oriented along it.
             Matrix4x4 matrix = Gizmos.matrix;
             Quaternion rotation = Quaternion.LookRotation(d / length, Vector3.up);
-            Gizmos.matrix = _matrix * Matrix4x4.TRS((a + b) * 0.5f, rotation, Vector3.one);
+            Gizmos.matrix = matrix * Matrix4x4.TRS((a + b) * 0.5f, rotation, Vector3.one);
             // 0.02 is the slab's fixed thickness; its z length spans the segment in the rotated
             // frame.
             Gizmos.DrawCube(Vector3.zero, new Vector3(width, 0.02f, length));

@@ -132,6 +132,8 @@ namespace MeldeTia
                     Mathf.FloorToInt(Mathf.Lerp(ax, bx, t)), level,
                     Mathf.FloorToInt(Mathf.Lerp(az, bz, t)));
 
+                // Sight over a cell nobody can stand on (a stair void, the gap between rooms) is blocked.
+                if (!IsWalkable(cell)) return false;
                 if (!_buckets.TryGetValue(cell, out var list)) continue;
                 foreach (var wall in list)
                 {

@@ -56,6 +56,8 @@ namespace MeldeTia
 
         public void Build(InteriorLightSettings settings)
         {
+            // A rebuild releases the texture of the last Build before making its own.
+            Dispose();
             _settings = settings;
             var w = settings.TextureWidth;
             var h = settings.TextureHeight;

@@ -47,6 +47,7 @@ namespace MeldeTia
 
         private Renderer _renderer;
         private MaterialPropertyBlock _block;
+        private UnityWebRequest _request;
         private int _chosenSeed;
         private bool _resolved;
         private bool _pinned;
@@ -110,8 +111,9 @@ namespace MeldeTia
         {
             if (!isActiveAndEnabled) return;
             // Stops an earlier load for an old seed or size from finishing later and overwriting
-            // the newer photo.
+            // the newer photo, and frees the request it left in flight.
             StopAllCoroutines();
+            _request?.Dispose();
             StartCoroutine(Load());
         }
 
@@ -152,7 +154,7 @@ namespace MeldeTia
             }
 
             string url = $"https://picsum.photos/seed/{chosenSeed}/{width}/{height}";
-            using (UnityWebRequest request = UnityWebRequestTexture.GetTexture(url))
+            using (UnityWebRequest request = _request = UnityWebRequestTexture.GetTexture(url))
             {
                 yield return request.SendWebRequest();
 

@@ -48,9 +48,9 @@ namespace MeldeTia
 
             switch (this._mode)
             {
-                // In this mode every wall on the viewed floor is lowered, outer or not.
+                // In this mode every outer wall on the viewed floor (one with an outward normal) is lowered.
                 case WallCutawayMode.Low:
-                    return this._lowHeight;
+                    return this._outwardNormals != null && this._outwardNormals.ContainsKey(connection) ? this._lowHeight : this._fullHeight;
 
                 case WallCutawayMode.Angle:
                     // The outward normal points away from the interior, so a camera looking along the

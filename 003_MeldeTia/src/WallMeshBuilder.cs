@@ -466,8 +466,8 @@ namespace MeldeTia
             {
                 float u0 = x0 / tileSize;
                 float u1 = x1 / tileSize;
-                float v0 = y0 / settings.height;
-                float v1 = y1 / settings.height;
+                float v0 = y0 / tileSize;
+                float v1 = y1 / tileSize;
                 AddQuad(bucket, Corner(x0, y0), Corner(x1, y0), Corner(x1, y1), Corner(x0, y1),
                     new Vector2(u0, v0), new Vector2(u1, v0), new Vector2(u1, v1), new Vector2(u0, v1), normal);
             }

@@ -123,6 +123,8 @@ namespace MeldeTia
             {
                 _boundWalls.ConnectionsReplaced -= OnConnectionsReplaced;
             }
+            if (_mesh != null) Destroy(_mesh);
+            if (_noShadowMesh != null) Destroy(_noShadowMesh);
         }
 
         /// <summary>Subscribes to whichever wall set is live — rebinds when a building switch swaps it.</summary>
@@ -493,9 +495,9 @@ namespace MeldeTia
         {
             var map = new Dictionary<WallNodeConnection, Vector3>();
             var rooms = Source.Rooms;
-            // Outward normals are read only by Angle cutaway, so other modes skip the room walk
-            // and pass an empty map.
-            if (rooms == null || Source.CutawayMode != WallCutawayMode.Angle)
+            // Outward normals are read only by the Low and Angle cutaways, so Full skips the room
+            // walk and passes an empty map.
+            if (rooms == null || Source.CutawayMode == WallCutawayMode.Full)
             {
                 return map;
             }

@@ -87,8 +87,8 @@ namespace MeldeTia
         private void GetCorners(out Vector3Int a, out Vector3Int b, out Vector3Int c, out Vector3Int d)
         {
             a = _corner;
-            c = _opposite;
-            // b and d take the height of the first corner, so the room stays on one level even if
+            c = new Vector3Int(_opposite.x, _corner.y, _opposite.z);
+            // b, c and d take the height of the first corner, so the room stays on one level even if
             // the drag ends on another height.
             b = new Vector3Int(_opposite.x, _corner.y, _corner.z);
             d = new Vector3Int(_corner.x, _corner.y, _opposite.z);

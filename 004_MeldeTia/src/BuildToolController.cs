@@ -327,6 +327,8 @@ namespace MeldeTia
 		public Building NewBuilding()
 		{
 			var building = CreateBuilding();
+			_activeTool?.OnCancel();
+			_interacting = false;
 			BindActive(building);
 			return building;
 		}

@@ -13,6 +13,7 @@ namespace MeldeTia
 
         private Vector3Int _hover;
         private bool _hasHover;
+        private bool _stroke;
 
         public PaintSurfaceTool(PaintTarget target) { _target = target; }
 
@@ -38,11 +39,14 @@ namespace MeldeTia
         public override void OnPointerDown(Vector3Int cell)
         {
             cell = FloorTileUnder(cell);
+            // Only a plain paint click starts a stroke that a drag goes on with.
+            _stroke = false;
 
             // Pick wins over flood and paint, and an armed pick is consumed by one click whether
             // or not anything was picked.
             if (PickModifier() || Context.PickArmed) { Pick(cell); Context.PickArmed = false; return; }
             if (FloodModifier()) { FloodFill(cell); return; }
+            _stroke = true;
             PaintAt(cell);
         }
 
@@ -50,9 +54,9 @@ namespace MeldeTia
         public override void OnPointerDrag(Vector3Int cell)
         {
             cell = FloorTileUnder(cell);
-            // A drag that starts or continues with Shift or Alt held paints nothing, so a flood or
-            // pick click is not followed by strokes of single-cell paint.
-            if (!PickModifier() && !FloodModifier()) PaintAt(cell);
+            // A drag after a pick or flood click, or one that goes on with Shift or Alt held,
+            // paints nothing, so a flood or pick click is not followed by strokes of single-cell paint.
+            if (_stroke && !PickModifier() && !FloodModifier()) PaintAt(cell);
         }
 
         public override void OnCancel() { _hasHover = false; }

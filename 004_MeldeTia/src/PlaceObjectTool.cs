@@ -211,7 +211,7 @@ namespace MeldeTia
             bool pos = IsInsideBuilding(center.x + n.x * 0.3f, center.z + n.z * 0.3f, floorY);
             bool neg = IsInsideBuilding(center.x - n.x * 0.3f, center.z - n.z * 0.3f, floorY);
             // When both sides or neither side are inside, the left-hand normal is used.
-            return (neg && !pos) ? -n : n;
+            return (pos && !neg) ? -n : n;
         }
 
         /// <summary>True when no wall object on this floor lies on the same wall line and

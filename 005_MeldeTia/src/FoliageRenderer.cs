@@ -167,6 +167,8 @@ namespace MeldeTia
         void OnDisable()
         {
             RenderPipelineManager.beginCameraRendering -= OnBeginCameraRendering;
+            // The buffers are native memory; the Rebuild that OnEnable forces makes them again.
+            foreach (TypeRender tr in _types.Values) { tr.Buffer?.Release(); tr.Buffer = null; }
         }
 
         void Update()

@@ -388,7 +388,9 @@ namespace MeldeTia.GameArea
                 wall.gameObject.SetActive(true);
                 if (isPrimary)
                 {
-                    // The primary keeps its own style and flags; only its points are replaced.
+                    // The primary keeps its own style; its points and flags are replaced.
+                    wall.closedLoop = paths[i].closedLoop;
+                    wall.endPillars = paths[i].pillarEnds;
                     wall.points = ToLocal(wall.transform, paths[i].pts);
                     wall.Rebuild();
                 }

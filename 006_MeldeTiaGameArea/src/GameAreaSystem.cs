@@ -447,7 +447,9 @@ namespace MeldeTia.GameArea
         private void EnsureRuntimeHelpers()
         {
             if (_overlay == null)
-                _overlay = GetComponent<AreaOverlay>() ?? gameObject.AddComponent<AreaOverlay>();
+                _overlay = GetComponent<AreaOverlay>();
+            if (_overlay == null)
+                _overlay = gameObject.AddComponent<AreaOverlay>();
             if (GetComponent<LandUnlockTool>() == null)
                 gameObject.AddComponent<LandUnlockTool>();
         }

@@ -30,8 +30,10 @@ namespace MeldeTia.GameArea
         private void OnEnable()
         {
             if (targetCamera == null) targetCamera = Camera.main;
-            _system  = GetComponent<GameAreaSystem>() ?? FindFirstObjectByType<GameAreaSystem>();
-            _overlay = GetComponent<AreaOverlay>()    ?? FindFirstObjectByType<AreaOverlay>();
+            _system  = GetComponent<GameAreaSystem>();
+            if (_system == null) _system = FindFirstObjectByType<GameAreaSystem>();
+            _overlay = GetComponent<AreaOverlay>();
+            if (_overlay == null) _overlay = FindFirstObjectByType<AreaOverlay>();
         }
 
         private void OnDisable()

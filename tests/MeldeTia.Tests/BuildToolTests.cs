@@ -139,7 +139,8 @@ namespace MeldeTia.Tests
             Drive.Click(At(165.3f, 9.6f));
             PlacedObject picture = objects.Objects[1];
             Assert.Equal(10f, picture.Position.z, 3);
-            Assert.Equal(0f, Mathf.Abs(picture.Facing.x), 3);
+            // On an outer wall it faces away from the room.
+            Assert.Equal(Vector3.forward, picture.Facing);
 
             Drive.Tap("tab");
             Drive.Click(At(167f, 7f));
@@ -208,9 +209,17 @@ namespace MeldeTia.Tests
 
             Room(160, 0, 166, 6);
             Building first = Active;
+            // N in the middle of a drag: the new building starts with nothing half drawn in it.
+            Drive.PointAt(At(170f, 0f));
+            Mouse.current.SetButton("left", true);
+            GameHost.RunFrames(1);
             Drive.Tap("n");
+            Drive.PointAt(At(176f, 6f));
+            Mouse.current.SetButton("left", false);
+            GameHost.RunFrames(1);
             Assert.Equal(2, _build.Buildings.Count);
             Assert.NotSame(first, Active);
+            Assert.Empty(Active.Walls.Connections);
             Room(200, 0, 206, 6);
             Building second = Active;
 

@@ -65,6 +65,10 @@ namespace MeldeTia.Tests
             Mesh walls = MeshOf("Walls");
             Mesh inner = MeshOf("Walls/WallsNoShadow");
             Assert.True(walls.vertexCount > 0);
+            // Faces tile up the wall as along it: a 3 m face is three tiles high.
+            Vector3[] normals = walls.normals;
+            Vector2[] uv = walls.uv;
+            Assert.Contains(Enumerable.Range(0, walls.vertexCount), i => Mathf.Abs(normals[i].y) < 0.01f && Mathf.Abs(uv[i].y - 3f) < 0.01f);
             // The middle wall has a room on both sides, so it is drawn in the interior mesh only.
             Assert.Contains(inner.vertices, v => Mathf.Abs(v.x - 165f) < 0.2f && v.z > 2f && v.z < 8f);
             Assert.DoesNotContain(walls.vertices, v => Mathf.Abs(v.x - 165f) < 0.2f && v.z > 2f && v.z < 8f);
@@ -87,6 +91,8 @@ namespace MeldeTia.Tests
             Assert.Equal(WallCutawayMode.Full, _build.CutawayMode);
             Drive.Tap("c");
             Assert.True(Top(MeshOf("Walls")) < lower - 1f);
+            // The wall between the two rooms is not an outer one and stands.
+            Assert.Equal(lower, Top(MeshOf("Walls/WallsNoShadow")), 2);
         }
 
         [Fact]

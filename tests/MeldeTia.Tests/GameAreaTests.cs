@@ -73,6 +73,9 @@ namespace MeldeTia.Tests
         [Fact]
         public void TheFenceFollowsTheOwnedOutlineWithTheGateInItsEastGap()
         {
+            // A fence template drawn as a closed ring still leaves the gap open.
+            PathWall template = GameObject.Find("ParamountWalls/ParamWall").GetComponent<PathWall>();
+            template.closedLoop = true;
             Drive.Tap("u");
             Drive.Click(ChunkCentre(5, 3));
 
@@ -84,6 +87,14 @@ namespace MeldeTia.Tests
             // The gap: the east fence stops either side of the entrance on z = 0.
             Assert.Contains(points, p => Mathf.Approximately(p.x, 256.5f) && Mathf.Approximately(p.z, -1.9f));
             Assert.Contains(points, p => Mathf.Approximately(p.x, 256.5f) && Mathf.Approximately(p.z, 1.9f));
+            Mesh fence = template.GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] v = fence.vertices;
+            int[] t = fence.GetTriangles(0);
+            Assert.DoesNotContain(Enumerable.Range(0, t.Length / 3), k =>
+            {
+                Vector3 centre = template.transform.TransformPoint((v[t[3 * k]] + v[t[3 * k + 1]] + v[t[3 * k + 2]]) / 3f);
+                return Mathf.Abs(centre.x - 256.5f) < 1f && Mathf.Abs(centre.z) < 1f;
+            });
 
             Transform gate = _area.transform.Find("Gate");
             Assert.True(gate.gameObject.activeInHierarchy);

@@ -12,6 +12,7 @@ namespace MeldeTia.Tests
         private readonly RoomSystem _rooms = new RoomSystem();
         private readonly OpeningSystem _openings = new OpeningSystem();
         private readonly StairSystem _stairs = new StairSystem();
+        private readonly BuildingNavGraph _graph;
         private readonly Pathfinder _pathfinder;
 
         public PathfindingTests()
@@ -20,7 +21,8 @@ namespace MeldeTia.Tests
             OpeningDef window = ScriptableObject.CreateInstance<OpeningDef>();
             window.kind = OpeningKind.Window;
             var catalog = ScriptableObject.CreateInstance<OpeningCatalog>().With("openings", new List<OpeningDef> { door, window });
-            _pathfinder = new Pathfinder(new BuildingNavGraph(_walls, _openings, catalog, _rooms, _stairs, 0, 3));
+            _graph = new BuildingNavGraph(_walls, _openings, catalog, _rooms, _stairs, 0, 3);
+            _pathfinder = new Pathfinder(_graph);
 
             Walls.Loop(_walls, 0, (0, 0), (6, 0), (6, 6), (0, 6));
             _rooms.Rebuild(_walls);
@@ -64,6 +66,19 @@ namespace MeldeTia.Tests
             List<Vector3> path = _pathfinder.FindPath(new Vector3Int(4, 0, 4), upstairs);
             Assert.NotNull(path);
             Assert.Contains(new Vector3(1.5f, 3f, 1.5f), path);
+        }
+
+        [Fact]
+        public void SightUpstairsStopsAtTheGapBetweenTwoRoomsThroughTheirDoors()
+        {
+            Walls.Loop(_walls, 3, (0, 0), (6, 0), (6, 6), (0, 6));
+            Walls.Loop(_walls, 3, (8, 0), (14, 0), (14, 6), (8, 6));
+            _rooms.Rebuild(_walls);
+            _openings.Add(new WallOpening(new Vector3(6f, 3f, 3.5f), 1f, 0f, 2f, Vector3.forward, 0));
+            _openings.Add(new WallOpening(new Vector3(8f, 3f, 3.5f), 1f, 0f, 2f, Vector3.forward, 0));
+
+            Assert.True(_graph.Snapshot().LineOfSight(new Vector3Int(1, 3, 3), new Vector3Int(5, 3, 3)));
+            Assert.False(_graph.Snapshot().LineOfSight(new Vector3Int(2, 3, 3), new Vector3Int(11, 3, 3)));
         }
     }
 }
