@@ -182,6 +182,7 @@ namespace MeldeTia
                 // still lands in A's bucket, while one with a null A is left out of every
                 // component.
                 if (s.A == null) { continue; }
+                Ensure(s.A);
                 PathNode r = Find(s.A);
                 if (!buckets.TryGetValue(r, out var lst)) { buckets[r] = lst = new List<PathSegment>(); }
                 lst.Add(s);

@@ -41,8 +41,8 @@ namespace MeldeTia
             // clears the log so consumers do a full rebuild.
             if (_bulk > 0) return;
             _dirty.Add(new DirtyRect { Rev = Revision, MinX = minX, MinZ = minZ, MaxX = maxX, MaxZ = maxZ });
-            // Dropping the oldest rect makes TryGetDirtyBounds refuse any revision before the new
-            // head, forcing the coarse path instead of a partial repaint.
+            // Dropping the oldest rect makes TryGetDirtyBounds refuse any revision before the
+            // dropped one, forcing the coarse path instead of a partial repaint.
             if (_dirty.Count > MaxDirty) _dirty.RemoveAt(0);
         }
 
@@ -61,9 +61,9 @@ namespace MeldeTia
             minX = minZ = float.MaxValue;
             maxX = maxZ = float.MinValue;
             // The log holds only revisions after its oldest entry's predecessor; if the first kept
-            // entry is newer than the caller's revision, some change in between may have been
-            // dropped, so the bounds can't be trusted.
-            if (_dirty.Count == 0 || _dirty[0].Rev > sinceRevision) return false;   // covered-or-not check
+            // entry is newer than the one right after the caller's revision, some change in between
+            // may have been dropped, so the bounds can't be trusted.
+            if (_dirty.Count == 0 || _dirty[0].Rev > sinceRevision + 1) return false;   // covered-or-not check
             bool any = false;
             for (int i = 0; i < _dirty.Count; i++)
             {

@@ -169,6 +169,7 @@ namespace MeldeTia
                 _footprints.Clear();
                 _footprints.AddRange(PathMeshBuilder.BuildFootprints(network, controller.Catalog));
 
+                float formerReach = _maxReach;
                 // Starts at 1 so the dirty halo is never below one metre, even with no footprints.
                 _maxReach = 1f;
                 foreach (PathFootprint fp in _footprints)
@@ -188,8 +189,9 @@ namespace MeldeTia
                 // for the same network; any other case takes the full fallback below.
                 if (ReferenceEquals(_lastNetwork, network) && network.TryGetDirtyBounds(_lastRevision, out minX, out minZ, out maxX, out maxZ))
                 {
-                    // Known edit region: dirty bounds grown by the max influence reach.
-                    float reach = _maxReach;
+                    // Known edit region: dirty bounds grown by the max influence reach, before or
+                    // after the edit, so a removed wide road's outer band is rebuilt too.
+                    float reach = Mathf.Max(_maxReach, formerReach);
                     // Grown by the largest footprint half-extent because a footprint centred just
                     // outside the edited box can still reach into it. Example: reach 3, bounds x
                     // 10..20 marks tiles covering x 7..23.
@@ -619,6 +621,8 @@ namespace MeldeTia
                 return;
             }
 
+            // Forgetting the last network makes the resync take its full path, even at an unchanged revision.
+            _lastNetwork = null;
             OnNetworkChanged(network);
 
             // Build every dirty tile synchronously, uncapped.

@@ -105,6 +105,7 @@ namespace MeldeTia
         void Rebuild(PathNetwork net)
         {
             var formerReach = _footprint;
+            float formerMaxReach = _maxReach;
             var newReach = BuildFootprint(net);
             _footprint = newReach;
 
@@ -113,8 +114,8 @@ namespace MeldeTia
             if (net.TryGetDirtyBounds(_builtRevision, out float minX, out float minZ, out float maxX, out float maxZ))
             {
                 // We know WHERE the edits landed: the bounds of every change since this paint was built,
-                // grown by the widest paint reach.
-                float reach = _maxReach;
+                // grown by the widest paint reach before or after them.
+                float reach = Mathf.Max(_maxReach, formerMaxReach);
                 EnqueueRefresh(minX - reach, minZ - reach, maxX + reach, maxZ + reach);
                 return;
             }

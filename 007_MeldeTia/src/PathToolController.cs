@@ -271,7 +271,8 @@ namespace MeldeTia
             // Shift is re-read here rather than using the cached value, and it switches dragging
             // from moving the node to setting its tangent.
             bool shift = keyboard != null && (keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed);
-            if (held && _hasHit)
+            // The press that selects a node only selects it; the drag starts on the next frame.
+            if (held && !pressed && _hasHit)
             {
                 if (shift) SetSelectedTangentTo(_hit);
                 else MoveSelectedTo(_hit);

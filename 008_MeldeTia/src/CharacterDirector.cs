@@ -94,7 +94,8 @@ namespace MeldeTia
                 : BuildPlaceholder(spawnPos);
             go.name = $"Guest_{_seedCounter}";
 
-            CharacterAgent agent = go.GetComponent<CharacterAgent>() ?? go.AddComponent<CharacterAgent>();
+            CharacterAgent agent = go.GetComponent<CharacterAgent>();
+            if (agent == null) agent = go.AddComponent<CharacterAgent>();
             // Each guest gets a distinct seed from the director's id and a running counter, e.g.
             // 1*73856093 + 2 for the third guest of a director whose id is 1.
             agent.Initialize(nav, needCatalog, GetInstanceID() * 73856093 + _seedCounter++);

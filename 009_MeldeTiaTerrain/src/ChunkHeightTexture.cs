@@ -190,18 +190,9 @@ namespace MeldeTia.Terrain
         private static void SampleTexel(ITerrainHeightProvider source, ITerrainHeightOverlay overlay,
             float wx, float wz, float e, out float h, out ushort nx, out ushort nz)
         {
-            // An overlay hit replaces the source height without computing a slope from neighbours.
-            if (overlay != null && overlay.TryGetHeightNoBase(wx, wz, out h))
-            {
-                // Overlay heights get zero x/z normal components.
-                nx = 0;
-                nz = 0;
-                return;
-            }
-
-            // The centre height comes from the source alone, while the neighbours still prefer the
-            // overlay.
-            h = source.SampleHeight(wx, wz);
+            // An overlay hit replaces the source height; the slope comes from the neighbours either
+            // way, and they prefer the overlay too.
+            h = HeightAt(source, overlay, wx, wz);
             float hL = HeightAt(source, overlay, wx - e, wz);
             float hR = HeightAt(source, overlay, wx + e, wz);
             float hD = HeightAt(source, overlay, wx, wz - e);

@@ -75,6 +75,8 @@ namespace MeldeTia.Terrain
             int res = data.Resolution;
             // Spacing of the delta texels. A 64 m tile with Resolution 65 gives 1 m.
             float step = config.tileSize / (res - 1);
+            // Smooth's change per world texel, so both copies of a border texel get the one change.
+            var smoothed = new Dictionary<Vector2Int, float>();
 
             ForEachChunkTexel(config, res, step, worldPos, radius, (coord, x, z, wx, wz, falloff) =>
             {
@@ -106,6 +108,10 @@ namespace MeldeTia.Terrain
                         break;
 
                     case SculptMode.Smooth:
+                        // The second copy of a border texel takes the change the first copy got from
+                        // the heights before it, since the live height has moved since then.
+                        var texel = new Vector2Int(Mathf.RoundToInt(wx / step), Mathf.RoundToInt(wz / step));
+                        if (smoothed.TryGetValue(texel, out float change)) { height[i] += change; break; }
                         // Neighbours are one texel step away in world space, so across a tile
                         // border they come from the next tile through the source.
                         float average = (liveSource.SampleHeight(wx - step, wz)
@@ -115,7 +121,7 @@ namespace MeldeTia.Terrain
                         float live = liveSource.SampleHeight(wx, wz);
                         // Pulls the live height toward its neighbourhood average; this stops
                         // changing anything once the neighbourhood is uniform.
-                        height[i] += w * (average - live);
+                        height[i] += smoothed[texel] = w * (average - live);
                         break;
                 }
 

@@ -211,9 +211,10 @@ namespace MeldeTia.Terrain
             // rescatter of every node.
             if (_settings.bladeSegments != _builtSegments) RebuildGeometry();
 
-            // Any value the scatter reads (which layer is the grass layer, blade shape, density, jitter)
-            // must bump the generation, or nodes would keep their previous scatter result.
-            var sig = ScatterSignature();
+            // Any value the scatter reads (which layer is the grass layer, its height/slope thresholds,
+            // the base layer, blade shape, density, jitter) must bump the generation, or nodes would
+            // keep their previous scatter result.
+            var sig = ScatterSignature(grass);
             // A hash collision between two different settings would leave old scatters in place;
             // the odds are low but nonzero.
             if (sig != _scatterSig)
@@ -415,7 +416,7 @@ namespace MeldeTia.Terrain
             return Mathf.Sqrt(dx * dx + dz * dz);
         }
 
-        private int ScatterSignature()
+        private int ScatterSignature(TerrainLayer grass)
         {
             // Multiplying by 31 overflows silently, which is harmless since the value is only
             // compared for equality.
@@ -424,6 +425,9 @@ namespace MeldeTia.Terrain
             hash = hash * 31 + _settings.bladeHalfWidth.GetHashCode();
             hash = hash * 31 + _settings.density.GetHashCode();
             hash = hash * 31 + _settings.jitter.GetHashCode();
+            hash = hash * 31 + (grass.heightMin, grass.heightMax, grass.heightBlend).GetHashCode();
+            hash = hash * 31 + (grass.slopeMin, grass.slopeMax, grass.slopeBlend).GetHashCode();
+            hash = hash * 31 + _catalog.baseLayer;
             return hash;
         }
 

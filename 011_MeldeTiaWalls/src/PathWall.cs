@@ -67,6 +67,10 @@ namespace MeldeTia.Walls
         [SerializeField, HideInInspector]
         private Mesh _generated;
 
+        /// <summary>The instance that made <see cref="_generated"/>: a duplicate carries the reference over, and makes its own.</summary>
+        [SerializeField, HideInInspector]
+        private int _generatedBy;
+
         private struct Geom
         {
             public Vector3[] verts;
@@ -167,6 +171,9 @@ namespace MeldeTia.Walls
                     lengthAxis, verticalAxis, sideAxis, wallVerts, wallNorms, wallUvs, wallTris);
             }
 
+            // Pillars stand upright as authored: a Y length axis is the wall's alone, and a pillar
+            // turns its Z along the path instead.
+            Vector3 pillarLength = wallLengthAxis == Axis.Y ? Vector3.forward : lengthAxis;
             foreach (var pillarInst in pillars)
             {
                 var inst = pillarInst;
@@ -174,7 +181,7 @@ namespace MeldeTia.Walls
                 // back; then the first span's direction is used, or world forward if there are no
                 // spans.
                 Vector3 fwd = inst.dir.sqrMagnitude > 1e-6f ? inst.dir.normalized : (spans.Count > 0 ? spans[0].dir : Vector3.forward);
-                AddInstance(pillar, inst.pos, fwd, 1f, 0f, lengthAxis, verticalAxis, sideAxis,
+                AddInstance(pillar, inst.pos, fwd, 1f, 0f, pillarLength, Vector3.up, Vector3.Cross(pillarLength, Vector3.up),
                     pillarVerts, pillarNorms, pillarUvs, pillarTris);
             }
 
@@ -218,8 +225,9 @@ namespace MeldeTia.Walls
 
         private void EnsureMesh()
         {
-            if (_generated == null)
+            if (_generated == null || _generatedBy != GetInstanceID())
             {
+                _generatedBy = GetInstanceID();
                 _generated = new Mesh { name = "PathWall (generated)" };
                 // DontSave keeps the generated mesh out of the scene file; OnEnable rebuilds it
                 // each load.

@@ -178,6 +178,8 @@ namespace MeldeTia.Water
             Shader.SetGlobalFloat(IdWaterActive, 0f);
             // DestroyImmediate is used because with ExecuteAlways this also runs in the editor
             // outside play mode.
+            // The grid mesh is hidden and unsaved too, so it goes with the surface.
+            if (_surface != null) DestroyImmediate(_surface.GetComponent<MeshFilter>().sharedMesh);
             if (_surface != null) DestroyImmediate(_surface.gameObject);
             if (_material != null) DestroyImmediate(_material);
             _surface = null;
@@ -197,6 +199,7 @@ namespace MeldeTia.Water
             // every frame.
             if (_builtResolution != resolution || !Mathf.Approximately(_builtRadius, radius))
             {
+                DestroyImmediate(_surface.GetComponent<MeshFilter>().sharedMesh);
                 _surface.GetComponent<MeshFilter>().sharedMesh = BuildGrid(radius, resolution);
                 _builtResolution = resolution;
                 _builtRadius = radius;

@@ -97,6 +97,9 @@ namespace MeldeTia.Tests
             DrawRoad(At(0f, 0f), At(20f, 0f), At(40f, 0f));
             Drive.Tap("digit2");
             PathNode node = NodeAt(20f, 0f);
+            // A click near the node selects it where it is.
+            Drive.Click(At(22f, 0f));
+            Assert.Equal(At(20f, 0f), node.Position);
 
             Drive.Drag(At(20f, 0f), At(24f, 4f));
             Assert.Equal(At(24f, 4f), node.Position);
@@ -145,7 +148,8 @@ namespace MeldeTia.Tests
         public void TheRoadIsMeshedIntoTilesWithSurfaceAndCurbs()
         {
             DrawRoad(At(0f, 0f), At(20f, 0f));
-            Transform meshes = Object.FindFirstObjectByType<PathNetworkRenderer>().transform;
+            var renderer = Object.FindFirstObjectByType<PathNetworkRenderer>();
+            Transform meshes = renderer.transform;
             // The tile is made with an empty mesh; the mesh is filled when its background build is done.
             Mesh tile = null;
             for (int i = 0; i < 1000 && (tile == null || tile.vertexCount == 0); i++)
@@ -160,6 +164,11 @@ namespace MeldeTia.Tests
             Assert.True(tile.GetTriangles(0).Length > 0 && tile.GetTriangles(1).Length > 0);
             Assert.All(tile.vertices, v => Assert.InRange(v.y, Ground, Ground + 0.5f));
             Assert.Contains(tile.vertices, v => v.y > Ground + 0.15f);
+
+            // A forced rebuild bakes every tile again, with no edit since the last.
+            tile.Clear();
+            renderer.RebuildNow();
+            Assert.True(tile.vertexCount > 0);
         }
 
         [Fact]
@@ -179,6 +188,27 @@ namespace MeldeTia.Tests
             Color32 texel = chunk.PaintTexture.GetPixel(Mathf.RoundToInt((10f - chunk.WorldOrigin.x) / step), Mathf.RoundToInt((10f - chunk.WorldOrigin.z) / step));
             Assert.Equal(new Color32(GameScene.DirtLayer, 255, 0, 255), texel);
             Assert.False(terrain.TryGetPaint(10f, 16f, out _, out _));
+
+            // A widened path taken away while a narrow one stays leaves no paint at its edge, which
+            // reaches into the next chunk.
+            float edge = chunk.WorldOrigin.z + chunk.Size;
+            DrawRoad(At(0f, edge - 2f), At(20f, edge - 2f));
+            Drive.Tap("digit2");
+            foreach (float x in new[] { 0f, 20f })
+            {
+                Drive.Click(At(x, edge - 2f));
+                _tool.SetSelectedNodeWidth(8f);
+            }
+            GameHost.RunFrames(60);
+            TerrainChunk next = Reflect.Field<TerrainQuadtree>(terrain, "_quadtree").SelectedNodes
+                .Single(n => n.WorldOrigin.x <= 10f && n.WorldOrigin.x + n.Size > 10f && n.WorldOrigin.z <= edge + 1f && n.WorldOrigin.z + n.Size > edge + 1f);
+            float nextStep = next.Size / (next.PaintTexture.width - 1);
+            Color32 Band() => next.PaintTexture.GetPixel(Mathf.RoundToInt((10f - next.WorldOrigin.x) / nextStep), Mathf.RoundToInt((edge + 1f - next.WorldOrigin.z) / nextStep));
+            Assert.Equal(255, Band().g);
+            Drive.Tap("digit5");
+            Drive.Click(At(10f, edge - 2f));
+            GameHost.RunFrames(60);
+            Assert.Equal(0, Band().g);
         }
 
         [Fact]

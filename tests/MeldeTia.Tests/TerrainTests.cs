@@ -55,6 +55,17 @@ namespace MeldeTia.Tests
             Assert.Equal(GameScene.GroundHeight, _terrain.SampleHeight(10f, 10f));
             _terrain.LoadPlayerLayer(saved);
             Assert.Equal(GameScene.GroundHeight + 2f, _terrain.SampleHeight(10f, 10f), 4);
+
+            // Smoothing over a tile border moves both copies of a border texel alike.
+            Vector2Int tile = _config.WorldToTile(10f, 10f);
+            Vector3 origin = _config.TileOrigin(tile);
+            Raise(origin.x + 1f, origin.z + 8f, 2f);
+            TerrainBrushOps.Sculpt(_live.Data, _config, _live.Base, _live, new Vector3(origin.x, 0f, origin.z + 8f), 4f, 1f, SculptMode.Smooth, 0f);
+            int res = _live.Data.Resolution;
+            int row = Mathf.RoundToInt(8f / (_config.tileSize / (res - 1)));
+            float[] east = _live.Data.GetOrCreateHeight(tile), west = _live.Data.GetOrCreateHeight(new Vector2Int(tile.x - 1, tile.y));
+            Assert.NotEqual(0f, east[row * res]);
+            Assert.Equal(west[row * res + res - 1], east[row * res]);
         }
 
         [Fact]
@@ -77,6 +88,13 @@ namespace MeldeTia.Tests
             Vector3 start = eye.position;
             GameHost.RunFrames(60);
             AssertFineChunkUnder(start.x, start.z);
+
+            // A grass threshold changed at run time scatters the grass again.
+            TerrainChunk under = Quadtree.SelectedNodes.Single(n => Covers(n, start.x, start.z));
+            int generation = under.GrassGen;
+            Reflect.Field<TerrainLayerCatalog>(_terrain, "layers").GetActive(0).slopeMax = 20f;
+            GameHost.RunFrames(1);
+            Assert.NotEqual(generation, under.GrassGen);
 
             Drive.PlaceCamera(new Vector3(400f, 300f, 350f), eye.rotation);
             GameHost.RunFrames(90);

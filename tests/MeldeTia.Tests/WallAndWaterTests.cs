@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using MeldeTia.Player;
 using MeldeTia.Walls;
 using MeldeTia.Water;
@@ -33,6 +34,18 @@ namespace MeldeTia.Tests
             Vector3 min = built.bounds.center - built.bounds.size * 0.5f, max = min + built.bounds.size;
             Assert.True(min.x <= -0.5f && min.z <= -0.5f && max.x >= 8.5f && max.z >= 8.5f);
             Assert.True(max.x < 9f && max.z < 9f);
+
+            // A copy builds into a mesh of its own.
+            GameObject copy = Object.Instantiate(go);
+            Assert.NotSame(built, copy.GetComponent<MeshFilter>().sharedMesh);
+
+            // With the wall running along its Y, an upright 3 m pillar still stands 3 m tall.
+            var pillar = new Mesh { vertices = cube.vertices.Select(v => Vector3.Scale(v, new Vector3(0.2f, 3f, 0.2f))).ToArray(), triangles = cube.triangles };
+            wall.pillarMesh = pillar;
+            wall.wallLengthAxis = PathWall.Axis.Y;
+            wall.Rebuild();
+            float[] heights = built.GetTriangles(1).Select(i => built.vertices[i].y).ToArray();
+            Assert.Equal(3f, heights.Max() - heights.Min(), 3);
         }
 
         [Fact]
@@ -49,6 +62,15 @@ namespace MeldeTia.Tests
             Assert.Equal(new Vector3(120f, water.SeaLevel, -45f), surface);
             Assert.True(water.IsUnderwater(new Vector3(0f, water.SeaLevel - 1f, 0f)));
             Assert.False(water.IsUnderwater(new Vector3(0f, GameScene.GroundHeight, 0f)));
+
+            // The grid a new size replaces, and the grid the water leaves when it is switched off, are freed.
+            Mesh grid = water.transform.Find("WaterSurface").GetComponent<MeshFilter>().sharedMesh;
+            water.With("radius", 2000f);
+            GameHost.RunFrames(1);
+            Assert.True(grid == null);
+            grid = water.transform.Find("WaterSurface").GetComponent<MeshFilter>().sharedMesh;
+            water.enabled = false;
+            Assert.True(grid == null);
         }
     }
 }
