@@ -177,20 +177,34 @@ namespace MeldeTia.Tests
             Drive.Tap("g");
             Drive.Tap("tab");
             DrawRoad(At(0f, 10f), At(20f, 10f));
-            GameHost.RunFrames(60);
+            // The overlay repaints once the network has held still for a fifth of a real second.
+            void Settle()
+            {
+                GameHost.RunFrames(1);
+                System.Threading.Thread.Sleep(250);
+                GameHost.RunFrames(60);
+            }
+
+            Settle();
 
             var terrain = TerrainController.Active;
             Assert.True(terrain.TryGetPaint(10f, 10f, out byte layer, out byte weight));
             Assert.Equal((GameScene.DirtLayer, 255), (layer, weight));
-            TerrainChunk chunk = Reflect.Field<TerrainQuadtree>(terrain, "_quadtree").SelectedNodes
-                .Single(n => n.WorldOrigin.x <= 10f && n.WorldOrigin.x + n.Size > 10f && n.WorldOrigin.z <= 10f && n.WorldOrigin.z + n.Size > 10f);
-            float step = chunk.Size / (chunk.PaintTexture.width - 1);
-            Color32 texel = chunk.PaintTexture.GetPixel(Mathf.RoundToInt((10f - chunk.WorldOrigin.x) / step), Mathf.RoundToInt((10f - chunk.WorldOrigin.z) / step));
-            Assert.Equal(new Color32(GameScene.DirtLayer, 255, 0, 255), texel);
+            TerrainChunk ChunkAt(float x, float z) => Reflect.Field<TerrainQuadtree>(terrain, "_quadtree").SelectedNodes
+                .Single(n => n.WorldOrigin.x <= x && n.WorldOrigin.x + n.Size > x && n.WorldOrigin.z <= z && n.WorldOrigin.z + n.Size > z);
+            Color32 TexelAt(float x, float z)
+            {
+                TerrainChunk at = ChunkAt(x, z);
+                float step = at.Size / (at.PaintTexture.width - 1);
+                return at.PaintTexture.GetPixel(Mathf.RoundToInt((x - at.WorldOrigin.x) / step), Mathf.RoundToInt((z - at.WorldOrigin.z) / step));
+            }
+
+            Assert.Equal(new Color32(GameScene.DirtLayer, 255, 0, 255), TexelAt(10f, 10f));
             Assert.False(terrain.TryGetPaint(10f, 16f, out _, out _));
 
             // A widened path taken away while a narrow one stays leaves no paint at its edge, which
             // reaches into the next chunk.
+            TerrainChunk chunk = ChunkAt(10f, 10f);
             float edge = chunk.WorldOrigin.z + chunk.Size;
             DrawRoad(At(0f, edge - 2f), At(20f, edge - 2f));
             Drive.Tap("digit2");
@@ -199,16 +213,12 @@ namespace MeldeTia.Tests
                 Drive.Click(At(x, edge - 2f));
                 _tool.SetSelectedNodeWidth(8f);
             }
-            GameHost.RunFrames(60);
-            TerrainChunk next = Reflect.Field<TerrainQuadtree>(terrain, "_quadtree").SelectedNodes
-                .Single(n => n.WorldOrigin.x <= 10f && n.WorldOrigin.x + n.Size > 10f && n.WorldOrigin.z <= edge + 1f && n.WorldOrigin.z + n.Size > edge + 1f);
-            float nextStep = next.Size / (next.PaintTexture.width - 1);
-            Color32 Band() => next.PaintTexture.GetPixel(Mathf.RoundToInt((10f - next.WorldOrigin.x) / nextStep), Mathf.RoundToInt((edge + 1f - next.WorldOrigin.z) / nextStep));
-            Assert.Equal(255, Band().g);
+            Settle();
+            Assert.Equal(255, TexelAt(10f, edge + 1f).g);
             Drive.Tap("digit5");
             Drive.Click(At(10f, edge - 2f));
-            GameHost.RunFrames(60);
-            Assert.Equal(0, Band().g);
+            Settle();
+            Assert.Equal(0, TexelAt(10f, edge + 1f).g);
         }
 
         [Fact]
