@@ -75,6 +75,7 @@ namespace MeldeTia
         private readonly Queue<Vector2Int> _dirtyQueue = new Queue<Vector2Int>();
         private readonly HashSet<Vector2Int> _dirtySet = new HashSet<Vector2Int>();
         private int _cellsPerTile = 1;
+        private float _tileWorld; // tile side the current tiles are keyed by
         private float _maxReach = 1f; // largest footprint half-extent over the network = the dirty halo
 
         private readonly List<GameObject> _nodeMarkers = new List<GameObject>();
@@ -164,7 +165,9 @@ namespace MeldeTia
             {
                 // Recomputed on every resync so inspector changes to tile or cell size take effect
                 // on the next network change.
+                float formerTileWorld = _tileWorld;
                 _cellsPerTile = PathMeshBuilder.CellsPerTile(tileWorldSize, cellSize);
+                _tileWorld = _cellsPerTile * cellSize;
 
                 _footprints.Clear();
                 _footprints.AddRange(PathMeshBuilder.BuildFootprints(network, controller.Catalog));
@@ -185,9 +188,9 @@ namespace MeldeTia
                 _jobHeight = ResolveHeightDelegate();
 
                 float minX = 0f, minZ = 0f, maxX = 0f, maxZ = 0f;
-                // Dirty bounds are only usable against the revision we last built from, and only
-                // for the same network; any other case takes the full fallback below.
-                if (ReferenceEquals(_lastNetwork, network) && network.TryGetDirtyBounds(_lastRevision, out minX, out minZ, out maxX, out maxZ))
+                // Dirty bounds are only usable against the revision we last built from, for the
+                // same network and tile side; any other case takes the full fallback below.
+                if (_tileWorld == formerTileWorld && ReferenceEquals(_lastNetwork, network) && network.TryGetDirtyBounds(_lastRevision, out minX, out minZ, out maxX, out maxZ))
                 {
                     // Known edit region: dirty bounds grown by the max influence reach, before or
                     // after the edit, so a removed wide road's outer band is rebuilt too.

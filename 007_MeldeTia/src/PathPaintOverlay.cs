@@ -238,6 +238,8 @@ namespace MeldeTia
                     float cap = 0f;
                     if (sqA && i == 0) cap += 1f;          // flag bit 1: square cap at the start
                     if (sqB && i == n - 2) cap += 2f;      // flag bit 2: square cap at the end
+                    // A square cap's corners lie up to √2 half-widths from its end, on a diagonal road.
+                    if (cap > 0f) { c *= 1.41422f; if (c > _maxReach) _maxReach = c; }
                     segs.Add(a.x); segs.Add(a.z); segs.Add(b.x); segs.Add(b.z);
                     segs.Add(h0); segs.Add(h1); segs.Add(outer); segs.Add(cap);
                     Expand(a.x, a.z, c); Expand(b.x, b.z, c);
@@ -283,9 +285,9 @@ namespace MeldeTia
                 _segs = segs; MinX = minX; MinZ = minZ; MaxX = maxX; MaxZ = maxZ;
                 for (int i = 0; i < segs.Length; i += Stride)
                 {
-                    // The wider end radius pads the capsule's box so every cell it could cover is
-                    // registered.
-                    float c = Mathf.Max(segs[i + 4], segs[i + 5]);
+                    // The wider end radius (√2 of it with a square cap, for its corners) pads the
+                    // capsule's box so every cell it could cover is registered.
+                    float c = Mathf.Max(segs[i + 4], segs[i + 5]) * (segs[i + 7] > 0f ? 1.41422f : 1f);
                     int cx0 = CellX(Mathf.Min(segs[i], segs[i + 2]) - c), cx1 = CellX(Mathf.Max(segs[i], segs[i + 2]) + c);
                     int cz0 = CellZ(Mathf.Min(segs[i + 1], segs[i + 3]) - c), cz1 = CellZ(Mathf.Max(segs[i + 1], segs[i + 3]) + c);
                     for (int cx = cx0; cx <= cx1; cx++)

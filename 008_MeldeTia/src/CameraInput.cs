@@ -44,6 +44,11 @@ namespace MeldeTia
             ApplyCursorState(visible: true, CursorLockMode.None);
         }
 
+        private void OnDestroy()
+        {
+            _input.Dispose();
+        }
+
         private void Update()
         {
             SelectActiveProvider();

@@ -149,8 +149,10 @@ namespace MeldeTia.Terrain
         public void OnAfterDeserialize()
         {
             // Any packed payload wins over the legacy list; the legacy list is read only when
-            // packedData is null or empty.
+            // packedData is null or empty. The lookup is emptied with the list, so a payload that
+            // fails to unpack leaves no old chunk in either.
             _chunks.Clear();
+            _map.Clear();
             if (!string.IsNullOrEmpty(packedData))
                 Unpack(packedData, _chunks);
             else if (chunks != null && chunks.Count > 0)

@@ -98,6 +98,13 @@ namespace MeldeTia.Walls
             Rebuild();
         }
 
+        private void OnDestroy()
+        {
+            // The generated mesh is DontSave, so nothing else frees it; a copy that never made its
+            // own leaves the original's alone.
+            if (_generated != null && _generatedBy == GetInstanceID()) DestroyImmediate(_generated);
+        }
+
         private void OnValidate()
         {
             // Keeps spacing positive so the span count divide in BuildLayout stays finite.
