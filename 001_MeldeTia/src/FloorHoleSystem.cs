@@ -69,17 +69,17 @@ namespace MeldeTia
                 }
 
                 // Holes whose centroid falls inside any of the room's own hole loops are excluded.
-                var inSlab = false;
+                var inNestedRegion = false;
                 foreach (var inner in room.Holes)
                 {
                     if (RoomGeometry.ContainsPoint(inner, hole.Centroid.x, hole.Centroid.y))
                     {
-                        inSlab = true;
+                        inNestedRegion = true;
                         break;
                     }
                 }
 
-                if (!inSlab)
+                if (!inNestedRegion)
                 {
                     result.Add(hole);
                 }

@@ -74,7 +74,7 @@ namespace MeldeTia
             }
 
             var from = (Vector3)connection.NodeA.Position;
-            var axis = (Vector3)connection.NodeB.Position - from;
+            var axis = connection.NodeB.Position - from;
             var length = axis.magnitude;
             // When both nodes share a position, nothing matches and no division by zero happens.
             if (length < Mathf.Epsilon)

@@ -346,9 +346,9 @@ namespace MeldeTia
 
                 EffectiveSize(def, obj.Rotation, out var w, out var d);
                 int level = cell.y - obj.Cell.y;
-                bool stage = level >= 0 && level <= (Mathf.Max(1, def.footprintHeight) - 1) * _floorSpacing && level % _floorSpacing == 0;
+                bool onLevel = level >= 0 && level <= (Mathf.Max(1, def.footprintHeight) - 1) * _floorSpacing && level % _floorSpacing == 0;
                 var pos = obj.Position;
-                if (stage && cx >= pos.x && cx < pos.x + w && cz >= pos.z && cz < pos.z + d)
+                if (onLevel && cx >= pos.x && cx < pos.x + w && cz >= pos.z && cz < pos.z + d)
                 {
                     return obj;
                 }

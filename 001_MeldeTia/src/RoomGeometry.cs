@@ -19,7 +19,7 @@ namespace MeldeTia
             {
                 Vector3Int a = loop[i].Position;
                 Vector3Int b = loop[j].Position;
-                if ((a.z > z) != (b.z > z) && x < (b.x - a.x) * (z - a.z) / (float)(b.z - a.z) + a.x)
+                if ((a.z > z) != (b.z > z) && x < (b.x - a.x) * (z - a.z) / (b.z - a.z) + a.x)
                 {
                     inside = !inside;
                 }

@@ -94,7 +94,7 @@ namespace MeldeTia
         }
 
 
-        public System.Collections.Generic.IEnumerable<RoomClassification> Classifications()
+        public IEnumerable<RoomClassification> Classifications()
         {
             foreach (Room region in _regions)
                 yield return new RoomClassification(new Vector2(region.Center.x, region.Center.z),
