@@ -60,11 +60,11 @@ namespace MeldeTia
             return req;
         }
 
-        private static List<Vector3> Search(INavSnapshot graph, Vector3Int start, Vector3Int goal)
+        private static List<Vector3> Search(INavSnapshot snapshot, Vector3Int start, Vector3Int goal)
         {
             // Null means no path: either end is unwalkable, or the open set empties before the
             // goal is popped.
-            if (!graph.IsWalkable(start) || !graph.IsWalkable(goal)) return null;
+            if (!snapshot.IsWalkable(start) || !snapshot.IsWalkable(goal)) return null;
 
             var came = new Dictionary<Vector3Int, Vector3Int>();
             // Only the start gets a zero cost; every other cell enters gScore when a neighbour
@@ -72,7 +72,7 @@ namespace MeldeTia
             var gScore = new Dictionary<Vector3Int, float> { [start] = 0f };
             var closed = new HashSet<Vector3Int>();
             var open = new MinHeap();
-            open.Push(start, graph.Heuristic(start, goal));
+            open.Push(start, snapshot.Heuristic(start, goal));
 
             // Reused for every expansion, so GetNeighbours must fill the list without relying on
             // its old contents.
@@ -83,12 +83,12 @@ namespace MeldeTia
                 var current = open.Pop();
                 // The goal test is done on pop, not on push, so a cheaper route found later can
                 // still replace the first one queued.
-                if (current == goal) return Reconstruct(graph, came, current);
+                if (current == goal) return Reconstruct(snapshot, came, current);
                 // The heap has no decrease-key, so a cell can be queued several times; only its
                 // first pop is expanded and later copies are skipped.
                 if (!closed.Add(current)) continue;
 
-                graph.GetNeighbours(current, buffer);
+                snapshot.GetNeighbours(current, buffer);
                 foreach (var step in buffer)
                 {
                     if (closed.Contains(step.Cell)) continue;
@@ -99,7 +99,7 @@ namespace MeldeTia
                         continue;
                     came[step.Cell] = current;
                     gScore[step.Cell] = tentative;
-                    open.Push(step.Cell, tentative + graph.Heuristic(step.Cell, goal));
+                    open.Push(step.Cell, tentative + snapshot.Heuristic(step.Cell, goal));
                 }
             }
 
@@ -107,7 +107,7 @@ namespace MeldeTia
         }
 
         private static List<Vector3> Reconstruct(
-            INavSnapshot graph, Dictionary<Vector3Int, Vector3Int> came, Vector3Int current)
+            INavSnapshot snapshot, Dictionary<Vector3Int, Vector3Int> came, Vector3Int current)
         {
             // Walks the came links back from the goal; the start has no entry, which ends the
             // loop. The list is then reversed to run start to goal.
@@ -121,7 +121,7 @@ namespace MeldeTia
 
             var worlds = new List<Vector3>(cells.Count);
             foreach (var c in cells)
-                worlds.Add(graph.CellToWorld(c));
+                worlds.Add(snapshot.CellToWorld(c));
             return worlds;
         }
 

@@ -151,7 +151,7 @@ namespace MeldeTia
             foreach (var s in _stairs)
             {
                 var lower = s.LowerCell;
-                var upper = new Vector3Int(lower.x, lower.y + 1, lower.z);
+                var upper = new Vector3Int(lower.x, lower.y + LevelSpacing, lower.z);
                 // If two stairs share a lower cell, the last one wins; each counts as one.
                 ups[lower] = upper;
                 downs[upper] = lower;
