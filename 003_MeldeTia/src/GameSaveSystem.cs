@@ -20,7 +20,7 @@ namespace MeldeTia
     /// currentLevel }` shape) wrap into one building on load.
     ///
     /// Wire a scene-root GameObject (field-injected, auto-found if left empty):
-    ///   • buildController — the BuildToolController (from MeldeTia.Building.Tools)
+    ///   • buildController — the BuildToolController
     ///   • wallRenderer    — the pre-migration single-scene-renderer fallback. Once per-building
     ///                       `BuildingView`s exist (BuildingViewManager is wired), each building's wall
     ///                       renderer is resolved from its view; this only serves pre-migration saves.
@@ -863,10 +863,10 @@ namespace MeldeTia
             if (rooms == null) return;
             // The list is created even when there are no saved rooms, so ApplyClassifications
             // always receives an empty list rather than nothing.
-            var kinds = new List<RoomClassification>(data.rooms.Count);
+            var classifications = new List<RoomClassification>(data.rooms.Count);
             foreach (GameSave.RoomData r in data.rooms)
-                kinds.Add(new RoomClassification(r.center, r.floorY, (RoomKind)r.kind));
-            rooms.ApplyClassifications(kinds);
+                classifications.Add(new RoomClassification(r.center, r.floorY, (RoomKind)r.kind));
+            rooms.ApplyClassifications(classifications);
         }
 
         /// <summary>Re-paints each saved wall face with its connection (looked up by index, into the

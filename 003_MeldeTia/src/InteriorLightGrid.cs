@@ -305,7 +305,7 @@ namespace MeldeTia
             var radius = Mathf.Max(0.0001f, _settings.windowLightRadius);
             foreach (var opening in openings)
             {
-                if (Mathf.RoundToInt((opening.Center.y - groundY) / (float)spacing) != slice) continue;
+                if (Mathf.RoundToInt((opening.Center.y - groundY) / spacing) != slice) continue;
                 var c = ToWorld(opening.Center.x, opening.Center.z);
                 SplatPool(c.x, c.y, radius, daylightColor, strength);
             }
@@ -321,13 +321,12 @@ namespace MeldeTia
             var lights = input.Lights;
             if (lights == null) return;
             var slicesN = _slices.Length;
-            foreach (var lightSource in lights)
+            foreach (var light in lights)
             {
-                var light = lightSource;
                 if (light.Radius <= 0f) continue;
                 // A fixture whose height rounds outside the slice range is skipped entirely, even
                 // if its radius would reach a valid slice.
-                var level = Mathf.RoundToInt((light.Position.y - groundY) / (float)spacing);
+                var level = Mathf.RoundToInt((light.Position.y - groundY) / spacing);
                 if (level < 0 || level >= slicesN) continue;
                 var radius = Mathf.Max(0.0001f, light.Radius);
                 var center = ToWorld(light.Position.x, light.Position.z);

@@ -77,10 +77,10 @@ namespace MeldeTia
 
         // Per-building copy: the coverage comes from the building's own bounds, every other field is
         // copied from these settings.
-        public InteriorLightSettings CloneForBounds(Vector2 origin, int cells_X, int cells_Z) => new InteriorLightSettings
+        public InteriorLightSettings CloneForBounds(Vector2 origin, int cellCountX, int cellCountZ) => new InteriorLightSettings
         {
             worldOrigin = origin,
-            cellsX = Mathf.Max(1, cells_X), cellsZ = Mathf.Max(1, cells_Z),
+            cellsX = Mathf.Max(1, cellCountX), cellsZ = Mathf.Max(1, cellCountZ),
             texelsPerCell = texelsPerCell, floorCount = floorCount, floorBias = floorBias,
             darkColor = darkColor, edgeColor = edgeColor, leakBand = leakBand,
             ambientDesaturation = ambientDesaturation, normalPush = normalPush,

@@ -196,7 +196,7 @@ namespace MeldeTia
             // The normal is the travel direction rotated in the XZ plane; the same formula defines
             // the plus side everywhere in this class.
             Vector3 normal = new Vector3(-dir.z, 0f, dir.x);
-            Vector3 side2 = side ? normal : -normal;               // painted face's side, in world terms
+            Vector3 sideDirection = side ? normal : -normal;       // painted face's side, in world terms
 
             foreach (WallNodeConnection other in this._walls.Connections)
             {
@@ -225,7 +225,7 @@ namespace MeldeTia
                 Vector3 onormal = new Vector3(-odir.z, 0f, odir.x);
                 // The other wall may run the opposite way, so its plus side is picked by comparing
                 // its normal with the painted side's world direction.
-                bool otherPlus = Vector3.Dot(onormal, side2) >= 0f;
+                bool otherPlus = Vector3.Dot(onormal, sideDirection) >= 0f;
                 // A at the junction is cell 0; B is the last cell.
                 int otherCell = atA ? 0 : CellCount(other) - 1;
                 yield return (other, otherCell, otherPlus);
@@ -239,8 +239,8 @@ namespace MeldeTia
         private int CellCount(WallNodeConnection conn)
         {
             float len = (conn.NodeB.Position - conn.NodeA.Position).magnitude;
-            float cell = Mathf.Max(this._wallRenderer.CellLength, Mathf.Epsilon);
-            return Mathf.Max(1, Mathf.RoundToInt(len / cell));
+            float cellLength = Mathf.Max(this._wallRenderer.CellLength, Mathf.Epsilon);
+            return Mathf.Max(1, Mathf.RoundToInt(len / cellLength));
         }
 
         private void ResolvePaint(int styleIndex, out Texture baseMap, out Texture normalMap,
@@ -297,8 +297,8 @@ namespace MeldeTia
             Vector3 segNormal = new Vector3(-dir.z, 0f, dir.x);
             // A hit exactly on the centre line counts as the plus side.
             plusSide = Vector3.Dot(hit - a, segNormal) >= 0f;
-            float cell0 = Mathf.Max(this._wallRenderer.CellLength, Mathf.Epsilon);
-            int count = Mathf.Max(1, Mathf.RoundToInt(runLength / cell0));
+            float cellLength = Mathf.Max(this._wallRenderer.CellLength, Mathf.Epsilon);
+            int count = Mathf.Max(1, Mathf.RoundToInt(runLength / cellLength));
             // Cells are stretched to fill the run exactly, e.g. length 5 in 2 cells gives 2.5
             // units each.
             float segmentLength = runLength / count;
@@ -364,8 +364,8 @@ namespace MeldeTia
             }
             Vector3 dir = (b - a) / runLength;
             Vector3 segNormal = new Vector3(-dir.z, 0f, dir.x);
-            float cell0 = Mathf.Max(this._wallRenderer.CellLength, Mathf.Epsilon);
-            int count = Mathf.Max(1, Mathf.RoundToInt(runLength / cell0));
+            float cellLength = Mathf.Max(this._wallRenderer.CellLength, Mathf.Epsilon);
+            int count = Mathf.Max(1, Mathf.RoundToInt(runLength / cellLength));
             float segmentLength = runLength / count;
             float t0 = cell * segmentLength;
             float t1 = (cell + 1) * segmentLength;

@@ -46,7 +46,7 @@ namespace MeldeTia
 			Dictionary<WallNode, List<Incident>> incident = new Dictionary<WallNode, List<Incident>>();
 			foreach (WallNodeConnection connection in walls.Connections)
 			{
-				Vector3 diff = (Vector3)connection.NodeB.Position - (Vector3)connection.NodeA.Position;
+				Vector3 diff = connection.NodeB.Position - connection.NodeA.Position;
 				// Zero-length walls have no direction, so they are skipped rather than normalized.
 				if (diff.sqrMagnitude < Mathf.Epsilon)
 				{
@@ -58,61 +58,60 @@ namespace MeldeTia
 			}
 
 			// 2) Per-radial boundary endpoint positions, keyed by (node, connection).
-			Dictionary<System.ValueTuple<WallNode, WallNodeConnection>, Vector3> left
-				= new Dictionary<System.ValueTuple<WallNode, WallNodeConnection>, Vector3>();
-			Dictionary<System.ValueTuple<WallNode, WallNodeConnection>, Vector3> right
-				= new Dictionary<System.ValueTuple<WallNode, WallNodeConnection>, Vector3>();
+			Dictionary<(WallNode, WallNodeConnection), Vector3> left
+				= new Dictionary<(WallNode, WallNodeConnection), Vector3>();
+			Dictionary<(WallNode, WallNodeConnection), Vector3> right
+				= new Dictionary<(WallNode, WallNodeConnection), Vector3>();
 
 			foreach (KeyValuePair<WallNode, List<Incident>> entry in incident)
 			{
 				WallNode node = entry.Key;
-				List<Incident> walls0 = entry.Value;
-				walls0.Sort((Incident x, Incident y) => x.Angle.CompareTo(y.Angle));
-				Vector3 n = (Vector3)node.Position;
+				List<Incident> incidentWalls = entry.Value;
+				incidentWalls.Sort((Incident x, Incident y) => x.Angle.CompareTo(y.Angle));
+				Vector3 n = node.Position;
 				// A wall end with no neighbour gets a square end offset by halfThickness on each
 				// side.
-				if (walls0.Count == 1)
+				if (incidentWalls.Count == 1)
 				{
-					Vector3 perp = LeftPerp(walls0[0].Direction);
-					left[new System.ValueTuple<WallNode, WallNodeConnection>(node, walls0[0].Connection)]
+					Vector3 perp = LeftPerp(incidentWalls[0].Direction);
+					left[(node, incidentWalls[0].Connection)]
 						= n + perp * halfThickness;
-					right[new System.ValueTuple<WallNode, WallNodeConnection>(node, walls0[0].Connection)]
+					right[(node, incidentWalls[0].Connection)]
 						= n - perp * halfThickness;
 					continue;
 				}
-				for (int i = 0; i < walls0.Count; i++)
+				for (int i = 0; i < incidentWalls.Count; i++)
 				{
-					Incident current = walls0[i];
+					Incident current = incidentWalls[i];
 					// Sorted by ascending Atan2 angle, so index i+1 is the next wall
-					// counter-clockwise, wrapping to index 0 after the last; despite its name,
-					// previous is that next wall.
-					Incident previous = walls0[(i + 1) % walls0.Count]; // CCW order: each left
+					// counter-clockwise, wrapping to index 0 after the last.
+					Incident next = incidentWalls[(i + 1) % incidentWalls.Count]; // CCW order: each left
 					// boundary borders the next wall ccw of that left boundary.
 					Vector3 cornerLeft;
 					Vector3 cornerRight;
-					Miter(n, current.Direction, previous.Direction, halfThickness, miterLimit,
+					Miter(n, current.Direction, next.Direction, halfThickness, miterLimit,
 						out cornerLeft, out cornerRight);
-					left[new System.ValueTuple<WallNode, WallNodeConnection>(node, current.Connection)]
+					left[(node, current.Connection)]
 						= cornerLeft;
 					// Each pass writes this wall's left corner and the next wall's right corner,
 					// so every key at a node with two or more walls gets one left and one right
 					// entry by the end of the loop.
-					right[new System.ValueTuple<WallNode, WallNodeConnection>(node, previous.Connection)]
+					right[(node, next.Connection)]
 						= cornerRight;
 				}
-				if (walls0.Count >= 3)
+				if (incidentWalls.Count >= 3)
 				{
-					AddFiller(walls0, node, left, right);
+					AddFiller(incidentWalls, node, left, right);
 				}
 			}
 
 			// 3) Final per-wall corners.
 			foreach (WallNodeConnection connection in walls.Connections)
 			{
-				System.ValueTuple<WallNode, WallNodeConnection> keyA
-					= new System.ValueTuple<WallNode, WallNodeConnection>(connection.NodeA, connection);
-				System.ValueTuple<WallNode, WallNodeConnection> keyB
-					= new System.ValueTuple<WallNode, WallNodeConnection>(connection.NodeB, connection);
+				(WallNode, WallNodeConnection) keyA
+					= (connection.NodeA, connection);
+				(WallNode, WallNodeConnection) keyB
+					= (connection.NodeB, connection);
 				// Zero-length walls were never added to incident, so they have no keys and get no
 				// corners; TryGet returns false for them.
 				if (!left.ContainsKey(keyA) || !left.ContainsKey(keyB))
@@ -138,16 +137,16 @@ namespace MeldeTia
 		/// three distinct points are skipped.
 		/// </summary>
 		private void AddFiller(List<Incident> incidentWalls, WallNode node,
-			Dictionary<System.ValueTuple<WallNode, WallNodeConnection>, Vector3> left,
-			Dictionary<System.ValueTuple<WallNode, WallNodeConnection>, Vector3> right)
+			Dictionary<(WallNode, WallNodeConnection), Vector3> left,
+			Dictionary<(WallNode, WallNodeConnection), Vector3> right)
 		{
 			List<Vector3> ring = new List<Vector3>(incidentWalls.Count * 2);
 			List<WallNodeConnection> walls = new List<WallNodeConnection>(incidentWalls.Count);
 			foreach (Incident incidentWall in incidentWalls)
 			{
 				WallNodeConnection connection = incidentWall.Connection;
-				AddUnique(ring, right[new System.ValueTuple<WallNode, WallNodeConnection>(node, connection)]);
-				AddUnique(ring, left[new System.ValueTuple<WallNode, WallNodeConnection>(node, connection)]);
+				AddUnique(ring, right[(node, connection)]);
+				AddUnique(ring, left[(node, connection)]);
 				walls.Add(connection);
 			}
 			// Shared miter points make consecutive ring points coincide; AddUnique drops those,

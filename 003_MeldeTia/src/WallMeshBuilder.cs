@@ -139,7 +139,7 @@ namespace MeldeTia
             }
 
             // UInt32 once the vertices no longer fit 16-bit indices.
-            mesh.indexFormat = vertices.Count > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
+            mesh.indexFormat = vertices.Count > ushort.MaxValue ? IndexFormat.UInt32 : IndexFormat.UInt16;
             mesh.SetVertices(vertices);
             mesh.SetNormals(normals);
             mesh.SetUVs(0, uvs);
@@ -211,7 +211,7 @@ namespace MeldeTia
             Vector3 heightOffset = top * capHeight; // the open top edge rises with the cutaway
             float tileSize = settings.TileSize;
             // The top quad's V spans the wall's thickness in tiles.
-            float thickness = settings.thickness / tileSize;
+            float thicknessTiles = settings.thickness / tileSize;
             // Cells come out at about the configured length and there is always at least one. For
             // example, a length of 5.2 with a cell length of 2 gives RoundToInt(2.6) = 3 cells of
             // about 1.733 each. The Max with Epsilon keeps a zero cell length from dividing by
@@ -245,7 +245,7 @@ namespace MeldeTia
                 AddQuad(GetBucket(buckets, order, styles.Resolve(connection, cell, WallSide.Top)),
                     oa + heightOffset, ob + heightOffset, ib + heightOffset, ia + heightOffset,
                     new Vector2(ta, 0f), new Vector2(tb, 0f),
-                    new Vector2(tb, thickness), new Vector2(ta, thickness), top);
+                    new Vector2(tb, thicknessTiles), new Vector2(ta, thicknessTiles), top);
             }
 
             foreach (FaceRect o in openingRects)
@@ -315,20 +315,20 @@ namespace MeldeTia
             Vector3 capIn = capA ? -direction * ledge : Vector3.zero;
             Vector3 capOut = capB ? direction * ledge : Vector3.zero;
 
-            Vector3 outerLow = corners.OuterA + ledgeOut + capIn;
-            Vector3 outerHigh = corners.OuterB + ledgeOut + capOut;
-            Vector3 innerLow = corners.InnerA - ledgeOut + capIn;
-            Vector3 innerHigh = corners.InnerB - ledgeOut + capOut;
+            Vector3 outerA = corners.OuterA + ledgeOut + capIn;
+            Vector3 outerB = corners.OuterB + ledgeOut + capOut;
+            Vector3 innerA = corners.InnerA - ledgeOut + capIn;
+            Vector3 innerB = corners.InnerB - ledgeOut + capOut;
             Vector3 down = Vector3.up * depth;
 
-            Vector3 outerLowDeep = outerLow - down;
-            Vector3 outerHighDeep = outerHigh - down;
-            Vector3 innerLowDeep = innerLow - down;
-            Vector3 innerHighDeep = innerHigh - down;
+            Vector3 outerADeep = outerA - down;
+            Vector3 outerBDeep = outerB - down;
+            Vector3 innerADeep = innerA - down;
+            Vector3 innerBDeep = innerB - down;
 
-            float lengthTiles = (outerHigh - outerLow).magnitude / tileSize;
-            float innerLengthTiles = (innerHigh - innerLow).magnitude / tileSize;
-            float widthTiles = (innerLow - outerLow).magnitude / tileSize;
+            float lengthTiles = (outerB - outerA).magnitude / tileSize;
+            float innerLengthTiles = (innerB - innerA).magnitude / tileSize;
+            float widthTiles = (innerA - outerA).magnitude / tileSize;
             float depthTiles = depth / tileSize;
 
             // Top, only where there is ledge to see.
@@ -336,7 +336,7 @@ namespace MeldeTia
             {
                 AddQuad(
                     bucket,
-                    outerLow, outerHigh, innerHigh, innerLow,
+                    outerA, outerB, innerB, innerA,
                     new Vector2(0f, 0f), new Vector2(lengthTiles, 0f),
                     new Vector2(lengthTiles, widthTiles), new Vector2(0f, widthTiles),
                     Vector3.up);
@@ -345,20 +345,20 @@ namespace MeldeTia
             // Outward and inward sides.
             AddQuad(
                 bucket,
-                outerLow, outerHigh, outerHighDeep, outerLowDeep,
+                outerA, outerB, outerBDeep, outerADeep,
                 new Vector2(0f, depthTiles), new Vector2(lengthTiles, depthTiles),
                 new Vector2(lengthTiles, 0f), new Vector2(0f, 0f),
                 outward);
             AddQuad(
                 bucket,
-                innerLow, innerHigh, innerHighDeep, innerLowDeep,
+                innerA, innerB, innerBDeep, innerADeep,
                 new Vector2(0f, depthTiles), new Vector2(innerLengthTiles, depthTiles),
                 new Vector2(innerLengthTiles, 0f), new Vector2(0f, 0f),
                 -outward);
             // Bottom.
             AddQuad(
                 bucket,
-                outerLowDeep, outerHighDeep, innerHighDeep, innerLowDeep,
+                outerADeep, outerBDeep, innerBDeep, innerADeep,
                 new Vector2(0f, 0f), new Vector2(lengthTiles, 0f),
                 new Vector2(lengthTiles, widthTiles), new Vector2(0f, widthTiles),
                 Vector3.down);
@@ -367,7 +367,7 @@ namespace MeldeTia
             {
                 AddQuad(
                     bucket,
-                    outerLow, innerLow, innerLowDeep, outerLowDeep,
+                    outerA, innerA, innerADeep, outerADeep,
                     new Vector2(0f, depthTiles), new Vector2(widthTiles, depthTiles),
                     new Vector2(widthTiles, 0f), new Vector2(0f, 0f),
                     -direction);
@@ -377,7 +377,7 @@ namespace MeldeTia
             {
                 AddQuad(
                     bucket,
-                    outerHigh, innerHigh, innerHighDeep, outerHighDeep,
+                    outerB, innerB, innerBDeep, outerBDeep,
                     new Vector2(0f, depthTiles), new Vector2(widthTiles, depthTiles),
                     new Vector2(widthTiles, 0f), new Vector2(0f, 0f),
                     direction);
@@ -456,10 +456,10 @@ namespace MeldeTia
 
             Vector3 Corner(float d, float y)
             {
-                Vector3 basic = plusSide
+                Vector3 onEdge = plusSide
                     ? EdgePoint(corners.OuterA, corners.OuterB, a, direction, length, d)
                     : EdgePoint(corners.InnerA, corners.InnerB, a, direction, length, d);
-                return basic + Vector3.up * y;
+                return onEdge + Vector3.up * y;
             }
 
             void EmitQuad(float x0, float x1, float y0, float y1)
@@ -582,7 +582,7 @@ namespace MeldeTia
                 EdgePoint(corners.InnerA, corners.InnerB, a, direction, length, d) + up * y;
 
             float tileSize = settings.TileSize;
-            float thickness = settings.thickness / tileSize;
+            float thicknessTiles = settings.thickness / tileSize;
             float widthTiles = (o.D1 - o.D0) / tileSize;
             float heightTiles = (o.Y1 - o.Y0) / tileSize;
 
@@ -594,8 +594,8 @@ namespace MeldeTia
             // Jambs.
             Vector2 jamb0 = new Vector2(0f, 0f);
             Vector2 jamb1 = new Vector2(0f, heightTiles);
-            Vector2 jamb2 = new Vector2(thickness, heightTiles);
-            Vector2 jamb3 = new Vector2(thickness, 0f);
+            Vector2 jamb2 = new Vector2(thicknessTiles, heightTiles);
+            Vector2 jamb3 = new Vector2(thicknessTiles, 0f);
             AddQuad(dst, Outer(o.D0, o.Y0), Outer(o.D0, o.Y1), Inner(o.D0, o.Y1), Inner(o.D0, o.Y0),
                 jamb0, jamb1, jamb2, jamb3, direction);
             AddQuad(dst, Outer(o.D1, o.Y0), Outer(o.D1, o.Y1), Inner(o.D1, o.Y1), Inner(o.D1, o.Y0),
@@ -603,8 +603,8 @@ namespace MeldeTia
 
             Vector2 cross0 = new Vector2(0f, 0f);
             Vector2 cross1 = new Vector2(widthTiles, 0f);
-            Vector2 cross2 = new Vector2(widthTiles, thickness);
-            Vector2 cross3 = new Vector2(0f, thickness);
+            Vector2 cross2 = new Vector2(widthTiles, thicknessTiles);
+            Vector2 cross3 = new Vector2(0f, thicknessTiles);
             // A sill is added only above the ground and a head only below the top. An opening
             // touching either edge leaves that side open into the band.
             if (o.Y0 > Mathf.Epsilon)
@@ -641,10 +641,10 @@ namespace MeldeTia
             // on that edge. For example, if the corners project to -0.1 and 4.1 on a length of 4,
             // then d = 2 gives t = (2 + 0.1) / 4.2 = 0.5.
             float uA = Vector3.Dot(cornerA - a, direction);
-            float uB = Vector3.Dot(cornerB - a, direction) - uA;
+            float uSpan = Vector3.Dot(cornerB - a, direction) - uA;
             // When both corners project to the same spot, a plain d / length fraction is used
             // instead to avoid dividing by zero.
-            float t = Mathf.Abs(uB) > Mathf.Epsilon ? (d - uA) / uB : d / length;
+            float t = Mathf.Abs(uSpan) > Mathf.Epsilon ? (d - uA) / uSpan : d / length;
             return Vector3.LerpUnclamped(cornerA, cornerB, t);
         }
 

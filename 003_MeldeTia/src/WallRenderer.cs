@@ -239,7 +239,7 @@ namespace MeldeTia
             var clipY = Source.CurrentFloorY;
             var cutawayMode = Source.CutawayMode;
 
-            var geometry = walls.GeometryRevision != _lastRevision;
+            var geometryChanged = walls.GeometryRevision != _lastRevision;
             var openingsChanged = openingsRevision != _lastOpeningsRevision;
             var roomsChanged = roomsRevision != _lastRoomsRevision;
             var levelChanged = clipY != _lastClipY;
@@ -248,7 +248,7 @@ namespace MeldeTia
             var cameraTurned = cutawayMode == WallCutawayMode.Angle &&
                                (cameraForward - _lastCameraForward).sqrMagnitude > CameraTurnEpsilon;
 
-            if (!geometry && !openingsChanged && !roomsChanged && !cameraTurned && !levelChanged && !modeChanged)
+            if (!geometryChanged && !openingsChanged && !roomsChanged && !cameraTurned && !levelChanged && !modeChanged)
             {
                 return;
             }

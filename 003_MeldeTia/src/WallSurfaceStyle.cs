@@ -57,8 +57,7 @@ namespace MeldeTia
 		{
 			if (obj is WallSurfaceStyle)
 			{
-				var other = (WallSurfaceStyle)obj;
-				return Equals(other);
+				return Equals((WallSurfaceStyle)obj);
 			}
 
 			return false;
