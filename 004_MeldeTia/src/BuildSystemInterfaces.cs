@@ -78,7 +78,7 @@ namespace MeldeTia
 
     /// <summary>
     /// Opérations de peinture exposées par les bâtiments pour
-    /// <see cref="SurfacePaintTool"/> : chaque bâtiment s'enregistre auprès du
+    /// <see cref="PaintSurfaceTool"/> : chaque bâtiment s'enregistre auprès du
     /// <see cref="BuildToolController"/> et répond pour les surfaces qui lui
     /// appartiennent.
     /// </summary>

@@ -130,13 +130,13 @@ namespace MeldeTia
 		/// <summary>The build tool is always usable — it has no mode to switch on.</summary>
 		public bool IsActive => true;
 
-		/// <summary>The surface-style catalogue (T-41) — the palette lists its names.</summary>
+		/// <summary>The surface-style catalogue — the palette lists its names.</summary>
 		public SurfaceStyleCatalog SurfaceCatalog => surfaceCatalog;
 
-		/// <summary>The opening catalogue (T-42) — the palette lists its door/window names.</summary>
+		/// <summary>The opening catalogue — the palette lists its door/window names.</summary>
 		public OpeningCatalog OpeningCatalog => openingCatalog;
 
-		/// <summary>The placeable-object catalogue (T-43) — the palette lists its names.</summary>
+		/// <summary>The placeable-object catalogue — the palette lists its names.</summary>
 		public PlaceableObjectCatalog PlaceableCatalog => placeableCatalog;
 
 		/// <summary>The Place Object tool's selected catalogue entry (the palette's selected-object line).</summary>
@@ -163,13 +163,13 @@ namespace MeldeTia
 		public bool PickArmed { get => _context != null && _context.PickArmed; set { if (_context != null) _context.PickArmed = value; } }
 		public void SetPickArmed(bool value) { if (_context != null) _context.PickArmed = value; }
 
-		/// <summary>Cycles the shared building-view mode (T-45): Off → Single → Shell → Off. Wired to C.</summary>
+		/// <summary>Cycles the shared building-view mode: Full → Low → Angle → Full. Wired to C.</summary>
 		public void CycleCutaway()
 		{
 			cutawayMode = (WallCutawayMode)(((int)cutawayMode + 1) % 3);
 		}
 
-		/// <summary>Lets the painter renderer answer the eyedropper's surface raycast (T-41).</summary>
+		/// <summary>Lets the painter renderer answer the eyedropper's surface raycast.</summary>
 		public void RegisterPainter(ISurfacePainter painter)
 		{
 			if (_context != null) _context.Painter = painter;
@@ -188,7 +188,7 @@ namespace MeldeTia
 		public float FoundationHeight => foundationHeight;
 		/// <summary>World-Y of the current floor (groundHeight + level × floorSpacing) — the snapping/rendering plane.</summary>
 		public int CurrentFloorY => Mathf.RoundToInt(groundHeight) + _currentLevel * floorSpacing;
-		/// <summary>The shared building cutaway mode (T-45) the wall/roof renderers read.</summary>
+		/// <summary>The shared building cutaway mode the wall/roof renderers read.</summary>
 		public WallCutawayMode CutawayMode => cutawayMode;
 
 		/// <summary>Whether the build grid is shown — the toggle AND an armed tool (disarm to see the bare terrain).</summary>
@@ -278,9 +278,9 @@ namespace MeldeTia
 							// matter.
 							outward = new Vector3(-world.z, 0f, world.x);
 							// point the normal away from the building's origin.
-							var towardInterior = point - building.Origin;
-							towardInterior.y = 0f;
-							if (Vector3.Dot(outward, towardInterior) < 0f) outward = -outward;
+							var fromOrigin = point - building.Origin;
+							fromOrigin.y = 0f;
+							if (Vector3.Dot(outward, fromOrigin) < 0f) outward = -outward;
 						}
 					}
 					result.Add(new PathDoorway { Point = point, Outward = outward, Width = op.Width });
@@ -360,7 +360,7 @@ namespace MeldeTia
 			return _active.LocalToWorld(centroid);
 		}
 
-		/// <summary>Begin click-to-place for a building (T-38): it's bound as active and follows the cursor until clicked/cancelled.</summary>
+		/// <summary>Begin click-to-place for a building: it's bound as active and follows the cursor until clicked/cancelled.</summary>
 		public void BeginPlacingBuilding(Building building)
 		{
 			if (building == null || !_buildings.Contains(building)) return;
@@ -370,7 +370,7 @@ namespace MeldeTia
 			_placingBuilding = building;
 		}
 
-		/// <summary>Removes a building from the model (T-39) — drops it from the registry and rebinds to another if it was active.</summary>
+		/// <summary>Removes a building from the model — drops it from the registry and rebinds to another if it was active.</summary>
 		public void RemoveBuilding(Building building)
 		{
 			if (building == null) return;
@@ -417,7 +417,7 @@ namespace MeldeTia
 			if (pressed && !IsPointerOverUI() && _placementValid) _placingBuilding = null;
 		}
 
-		/// <summary>Placement validity (T-38): footprint clear of every other building, and — inside a GameArea — fully within its bounds on buildable ground.</summary>
+		/// <summary>Placement validity: footprint clear of every other building, and — inside a GameArea — fully within its bounds on buildable ground.</summary>
 		private bool IsPlacementValid(Building building)
 		{
 			if (building == null) return false;
@@ -592,7 +592,7 @@ namespace MeldeTia
 				_hoverCell = cell;
 				_hasHoverCell = onTerrain;
 				// Build anywhere; only a GameArea's unbuildable cell blocks it.
-				var hoverWorld = _active != null ? _active.LocalToWorld(cell) : (Vector3)cell;
+				var hoverWorld = _active != null ? _active.LocalToWorld(cell) : cell;
 				var area = MeldeTia.GameArea.GameAreaSystem.Active;
 				// Build validity uses the snapped cell carried back to world space, so the
 				// GameArea is queried at the position the building will actually occupy.
@@ -601,7 +601,7 @@ namespace MeldeTia
 				// The build ray, in the active building's local frame (walls/openings/placements/rooms raycast against local positions).
 				if (targetCamera != null)
 				{
-					var worldRay = targetCamera.ScreenPointToRay((Vector3)ReadPointerScreenPosition());
+					var worldRay = targetCamera.ScreenPointToRay(ReadPointerScreenPosition());
 					// Tools raycast walls and objects in local positions, so the screen ray is
 					// moved into the active building's frame.
 					_context.PointerRay = _active != null ? _active.WorldRayToLocal(worldRay) : worldRay;
@@ -718,11 +718,11 @@ namespace MeldeTia
 			else if (keyboard.digit7Key.wasPressedThisFrame) SetActiveTool(6); // place opening (door/window)
 			else if (keyboard.digit8Key.wasPressedThisFrame) SetActiveTool(7); // delete opening
 			else if (keyboard.digit9Key.wasPressedThisFrame) SetActiveTool(8); // place stair (drag-orient floor hole)
-			else if (keyboard.digit0Key.wasPressedThisFrame) SetActiveTool(9); // place object
+			else if (keyboard.digit0Key.wasPressedThisFrame) SetActiveTool(_placeObjectTool); // place object
 			else if (keyboard.leftBracketKey.wasPressedThisFrame) SetActiveTool(_placeObjectTool); // place object
 			else if (keyboard.rightBracketKey.wasPressedThisFrame) SetActiveTool(_deleteObjectTool); // delete object
-			else if (keyboard.pKey.wasPressedThisFrame) SetActiveTool((keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed) ? _paintFloorTool : _paintWallTool); // paint a surface — Shift = floor tile (T-41/T-42)
-			else if (keyboard.oKey.wasPressedThisFrame) SetActiveTool(_eraseTool); // erase a surface/paint (T-41)
+			else if (keyboard.pKey.wasPressedThisFrame) SetActiveTool((keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed) ? _paintFloorTool : _paintWallTool); // paint a surface — Shift = floor tile
+			else if (keyboard.oKey.wasPressedThisFrame) SetActiveTool(_eraseTool); // erase a surface/paint
 			else if (keyboard.hKey.wasPressedThisFrame) SetActiveTool(_cutHoleTool); // cut a floor hole (atrium)
 			else if (keyboard.jKey.wasPressedThisFrame) SetActiveTool(_deleteHoleTool); // patch a floor hole
 
@@ -739,7 +739,7 @@ namespace MeldeTia
 				_activeTool?.OnCancel();
 			}
 
-			// Resolving an interior region's prompt (T-16): I = Interior, E = Courtyard.
+			// Resolving an interior region's prompt: I = Interior, E = Courtyard.
 			if (_rooms.PendingClassification != null)
 			{
 				if (keyboard.iKey.wasPressedThisFrame) _rooms.ResolvePending(RoomKind.Interior);
@@ -766,7 +766,7 @@ namespace MeldeTia
 			if (targetCamera == null) return false;
 
 			int floorY = CurrentFloorY;
-			var ray = targetCamera.ScreenPointToRay((Vector3)ReadPointerScreenPosition());
+			var ray = targetCamera.ScreenPointToRay(ReadPointerScreenPosition());
 			var plane = new Plane(Vector3.up, new Vector3(0f, floorY, 0f));
 			// A ray parallel to or pointing away from the plane misses, leaving cell at zero and
 			// reporting no hover cell.
@@ -783,7 +783,7 @@ namespace MeldeTia
 		{
 			point = default;
 			if (targetCamera == null) return false;
-			var ray = targetCamera.ScreenPointToRay((Vector3)ReadPointerScreenPosition());
+			var ray = targetCamera.ScreenPointToRay(ReadPointerScreenPosition());
 			var plane = new Plane(Vector3.up, new Vector3(0f, CurrentFloorY, 0f));
 			if (!plane.Raycast(ray, out float distance)) return false;
 			point = ray.GetPoint(distance);
@@ -930,7 +930,7 @@ namespace MeldeTia
 			if (!_hasHoverCell || (_activeTool != null && !_activeTool.ShowHoverMarker)) return;
 			draw.Color = previewColor;
 			// In the active building's local frame, lifted by the foundation.
-			Vector3 center = (Vector3)_hoverCell + Vector3.up * foundationHeight;
+			Vector3 center = _hoverCell + Vector3.up * foundationHeight;
 			draw.Sphere(center, nodeRadius * 0.75f);
 		}
 	}

@@ -292,7 +292,7 @@ namespace MeldeTia
             {
                 layer = fp.Layer;
                 // Inside the pad the weight is always full; there is no falloff toward the edge.
-                weight = 255;
+                weight = byte.MaxValue;
                 return true;
             }
 

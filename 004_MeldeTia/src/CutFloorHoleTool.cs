@@ -16,7 +16,7 @@ namespace MeldeTia
         private Mode _mode;
         private readonly List<Vector2> _vertices = new List<Vector2>();
         private int _floorY;
-        private bool _building;
+        private bool _isDrawing;
         private Vector3Int _corner;
         private Vector3Int _opposite;
         private Vector3Int _hover;
@@ -60,20 +60,20 @@ namespace MeldeTia
                     _opposite = cell;
                     // The first cell's height fixes the floor level for the whole shape.
                     _floorY = cell.y;
-                    _building = true;
+                    _isDrawing = true;
                     break;
                 case Mode.FreeDraw:
                     _vertices.Clear();
                     _vertices.Add(new Vector2(cell.x, cell.z));
                     _floorY = cell.y;
-                    _building = true;
+                    _isDrawing = true;
                     break;
             }
         }
 
         public override void OnPointerDrag(Vector3Int cell)
         {
-            if (!_building)
+            if (!_isDrawing)
             {
                 return;
             }
@@ -97,7 +97,7 @@ namespace MeldeTia
 
         public override void OnPointerUp(Vector3Int cell)
         {
-            if (!_building)
+            if (!_isDrawing)
             {
                 return;
             }
@@ -121,7 +121,7 @@ namespace MeldeTia
             {
                 _floorY = cell.y;
                 _vertices.Add(new Vector2(cell.x, cell.z));
-                _building = true;
+                _isDrawing = true;
                 return;
             }
             if (cell.y != _floorY)
@@ -157,7 +157,7 @@ namespace MeldeTia
 
         private void CommitRectangle()
         {
-            _building = false;
+            _isDrawing = false;
             // A rectangle less than one cell wide or deep has no area, so it is dropped; the later
             // area test would reject it anyway.
             if (Mathf.Abs(_opposite.x - _corner.x) < 1 || Mathf.Abs(_opposite.z - _corner.z) < 1)
@@ -264,13 +264,13 @@ namespace MeldeTia
         private void Reset()
         {
             _vertices.Clear();
-            _building = false;
+            _isDrawing = false;
         }
 
         public override void Draw(IShapeDrawer draw, in GizmoStyle style)
         {
             draw.Color = style.Preview;
-            if (_mode == Mode.Rectangle && _building)
+            if (_mode == Mode.Rectangle && _isDrawing)
             {
                 GetCorners(out Vector2 a, out Vector2 b, out Vector2 c, out Vector2 d);
                 DrawLoop(draw, new[] { a, b, c, d }, _corner.y, true);
@@ -282,8 +282,8 @@ namespace MeldeTia
             }
             // A free outline is drawn closed only after release; while building, the rubber-band
             // line to the hover cell closes it instead.
-            DrawLoop(draw, _vertices.ToArray(), _floorY, _mode == Mode.FreeDraw && !_building);
-            if (_hasHover && _building)
+            DrawLoop(draw, _vertices.ToArray(), _floorY, _mode == Mode.FreeDraw && !_isDrawing);
+            if (_hasHover && _isDrawing)
             {
                 Vector2 last = _vertices[_vertices.Count - 1];
                 draw.Line(new Vector3(last.x, _floorY, last.y),

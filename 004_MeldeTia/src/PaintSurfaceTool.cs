@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -123,20 +124,20 @@ namespace MeldeTia
             if (!plane.Raycast(Context.PointerRay, out float entry))
                 return null;
 
-            Vector3 center = Context.PointerRay.GetPoint(entry);
+            Vector3 hitPoint = Context.PointerRay.GetPoint(entry);
             foreach (Room candidate in rooms.Rooms)
             {
                 // Rooms with fewer than three loop nodes have no area, and a room's level is taken
                 // from its first loop node's height.
                 if (candidate.Loop.Count < 3 || candidate.Loop[0].Position.y != cell.y ||
-                    !RoomGeometry.ContainsPoint(candidate.Loop, center.x, center.z))
+                    !RoomGeometry.ContainsPoint(candidate.Loop, hitPoint.x, hitPoint.z))
                     continue;
                 // A point inside a hole of this room keeps searching, because another room on the
                 // same level may contain it.
                 bool inHole = false;
-                foreach (System.Collections.Generic.IReadOnlyList<WallNode> hole in candidate.Holes)
+                foreach (IReadOnlyList<WallNode> hole in candidate.Holes)
                 {
-                    if (RoomGeometry.ContainsPoint(hole, center.x, center.z)) { inHole = true; break; }
+                    if (RoomGeometry.ContainsPoint(hole, hitPoint.x, hitPoint.z)) { inHole = true; break; }
                 }
                 if (!inHole)
                     return candidate;
@@ -154,10 +155,9 @@ namespace MeldeTia
             if (room == null || !IsRoomFloorCell(room, cell.x, cell.z))
                 return;
 
-            var target = new Vector3Int(cell.x, cell.y, cell.z);
             SurfacePaintSystem.PaintedFloor targetFloor = default;
             bool targetPainted = Context.Surfaces != null &&
-                                 Context.Surfaces.TryGetFloor(target, out targetFloor);
+                                 Context.Surfaces.TryGetFloor(cell, out targetFloor);
             // An unpainted start is marked with style -1 so that the fill spreads only over other
             // unpainted cells.
             int targetStyle = targetPainted ? targetFloor.StyleIndex : -1;
@@ -168,8 +168,8 @@ namespace MeldeTia
                 return;
 
             int floorY = cell.y;
-            var visited = new System.Collections.Generic.HashSet<Vector2Int>();
-            var queue = new System.Collections.Generic.Queue<Vector2Int>();
+            var visited = new HashSet<Vector2Int>();
+            var queue = new Queue<Vector2Int>();
             var start = new Vector2Int(cell.x, cell.z);
             // Cells are marked visited when queued, not when dequeued, so each cell is queued at
             // most once even when reached from several neighbours.
@@ -205,8 +205,8 @@ namespace MeldeTia
             }
         }
 
-        private static void TryEnqueue(System.Collections.Generic.HashSet<Vector2Int> visited,
-                                       System.Collections.Generic.Queue<Vector2Int> queue, Vector2Int xz)
+        private static void TryEnqueue(HashSet<Vector2Int> visited,
+                                       Queue<Vector2Int> queue, Vector2Int xz)
         {
             if (visited.Add(xz))
                 queue.Enqueue(xz);
@@ -225,7 +225,7 @@ namespace MeldeTia
                 return false;
             if (!RoomGeometry.ContainsPoint(room.Loop, centerX, centerZ))
                 return false;
-            foreach (System.Collections.Generic.IReadOnlyList<WallNode> hole in room.Holes)
+            foreach (IReadOnlyList<WallNode> hole in room.Holes)
             {
                 if (RoomGeometry.ContainsPoint(hole, centerX, centerZ))
                     return false;
@@ -270,7 +270,7 @@ namespace MeldeTia
                     continue;
 
                 bool inHole = false;
-                foreach (System.Collections.Generic.IReadOnlyList<WallNode> hole in room.Holes)
+                foreach (IReadOnlyList<WallNode> hole in room.Holes)
                 {
                     if (RoomGeometry.ContainsPoint(hole, centerX, centerZ)) { inHole = true; break; }
                 }

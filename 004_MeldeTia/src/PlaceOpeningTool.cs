@@ -92,8 +92,8 @@ namespace MeldeTia
                 return false;
 
             // The direction runs from NodeA to NodeB, so "along" is measured from NodeA.
-            Vector3 a = (Vector3)connection.NodeA.Position;
-            Vector3 segment = (Vector3)connection.NodeB.Position - a;
+            Vector3 a = connection.NodeA.Position;
+            Vector3 segment = connection.NodeB.Position - a;
             float length = segment.magnitude;
             // A zero-length edge has no direction, and dividing by it would give NaN.
             if (length < Mathf.Epsilon)
