@@ -568,8 +568,7 @@ namespace MeldeTia
                     // with no material is skipped.
                     Material sub = s < mats.Length ? mats[s] : (mats.Length > 0 ? mats[mats.Length - 1] : null);
                     if (sub == null) continue;
-                    Material inst = InstancedMaterial(sub);
-                    parts.Add(new ModelPart { Mesh = mesh, Submesh = s, Material = inst, Local = local, Shadows = mr.shadowCastingMode });
+                    parts.Add(new ModelPart { Mesh = mesh, Submesh = s, Material = InstancedMaterial(sub), Local = local, Shadows = mr.shadowCastingMode });
                 }
             }
             DestroySafe(tmpl);
@@ -883,9 +882,9 @@ namespace MeldeTia
             }
             if (!_marker.activeSelf) _marker.SetActive(true);
             // The marker never shrinks below 0.5 and sits half its size above the base.
-            float mid = Mathf.Max(0.5f, sel.Scale);
-            _marker.transform.position = sel.Position + Vector3.up * mid * 0.5f;
-            _marker.transform.localScale = Vector3.one * mid;
+            float size = Mathf.Max(0.5f, sel.Scale);
+            _marker.transform.position = sel.Position + Vector3.up * size * 0.5f;
+            _marker.transform.localScale = Vector3.one * size;
         }
 
         // --- instance building --------------------------------------------------------------------------------------

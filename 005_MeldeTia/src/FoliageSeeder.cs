@@ -5,7 +5,7 @@ namespace MeldeTia
 {
     /// <summary>
     /// Populates the terrain with foliage procedurally — no authoring. Attach next to
-    /// <see cref="FoliageToolController"/> and <see cref="MeldeTia.Terrain.TerrainController"/>, give
+    /// <see cref="FoliageToolController"/> and <see cref="TerrainController"/>, give
     /// it a foliage type, and it scatters a random set of instances over a rectangular region by
     /// sampling the framework-independent prototype terrain (so it stays on the "hill" and off the water
     /// and the clearing). <see cref="SeedIfEmpty"/> only fills an EMPTY system — trees loaded

@@ -124,14 +124,14 @@ namespace MeldeTia
             // F toggles, independent of the building/camera tool (which also uses normal clicks). Run
             // every frame (before the Active gate) so F can turn the tool back on after ESC turned it
             // off. Uses the new Input System via the Keyboard device.
-            Keyboard F = Keyboard.current;
+            Keyboard keyboard = Keyboard.current;
             // The F handler comes before the Active check so that F can also switch the tool on.
-            if (F != null && F.fKey.wasPressedThisFrame) Active = !Active;
+            if (keyboard != null && keyboard.fKey.wasPressedThisFrame) Active = !Active;
 
             // Clearing the hit flag keeps HasCursor false while the tool is off.
             if (!Active) { _hasHit = false; return; }
 
-            HandleModeKeys(F);
+            HandleModeKeys(keyboard);
             // Runs after the mode keys so an Esc this frame has already returned from the gate
             // above only on the next frame; the ray is still cast this frame.
             _hasHit = TryCursorOnTerrain(out _hit, out _hitNormal);
@@ -148,20 +148,20 @@ namespace MeldeTia
             switch (_mode)
             {
                 case FoliageMode.Place:
-                    AdjustBrushOrType(scroll, F, radiusScroll: false);
+                    AdjustBrushRadius(scroll, keyboard, radiusScroll: false);
                     if (pressed && _hasHit) PlaceOne();
                     break;
                 case FoliageMode.Scatter:
-                    AdjustBrushOrType(scroll, F, radiusScroll: true);
+                    AdjustBrushRadius(scroll, keyboard, radiusScroll: true);
                     if (held && _hasHit) Scatter();
                     break;
                 case FoliageMode.Erase:
-                    AdjustBrushOrType(scroll, F, radiusScroll: true);
+                    AdjustBrushRadius(scroll, keyboard, radiusScroll: true);
                     // Held each frame, so Erase keeps removing while the mouse moves.
                     if (held && _hasHit) _system.RemoveWithin(_hit, brushRadius);
                     break;
                 case FoliageMode.Edit:
-                    EditMode(pressed, held, scroll, F);
+                    EditMode(pressed, held, scroll, keyboard);
                     break;
             }
         }
@@ -181,7 +181,7 @@ namespace MeldeTia
 
         /// <summary>Shift+scroll resizes the brush radius when radiusScroll is set (Scatter/Erase);
         /// otherwise scrolling has no effect here.</summary>
-        private void AdjustBrushOrType(float scroll, Keyboard keyboard, bool radiusScroll)
+        private void AdjustBrushRadius(float scroll, Keyboard keyboard, bool radiusScroll)
         {
             bool shift = keyboard != null && (keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed);
             if (radiusScroll && shift && Mathf.Abs(scroll) > 0.01f)
@@ -241,8 +241,8 @@ namespace MeldeTia
             for (int i = 0; i < Mathf.Max(1, scatterPerFrame); i++)
             {
                 // Points are uniform over the brush disc, centred on the cursor hit.
-                Vector2 ring = Random.insideUnitCircle * brushRadius;
-                float wx = _hit.x + ring.x, wz = _hit.z + ring.y;
+                Vector2 offset = Random.insideUnitCircle * brushRadius;
+                float wx = _hit.x + offset.x, wz = _hit.z + offset.y;
                 float h = provider.SampleHeight(wx, wz);
                 Vector3 pos = new Vector3(wx, h, wz);
                 // A spacing of zero turns the check off, so trees may stack; the check also counts
@@ -280,21 +280,21 @@ namespace MeldeTia
             float prevT = 0f;
             // Positive while the point is above the ground; the march looks for the first change
             // to zero or below.
-            float prevSign = ray.origin.y - provider.SampleHeight(ray.origin.x, ray.origin.z);
+            float prevAboveGround = ray.origin.y - provider.SampleHeight(ray.origin.x, ray.origin.z);
             float t = 0f;
             // The step is half the current height above ground, between 0.5 and 25 m, so it
             // shrinks near the surface and is less likely to skip a thin ridge.
-            float step = Mathf.Clamp(Mathf.Abs(prevSign) * 0.5f, 0.5f, 25f);
+            float step = Mathf.Clamp(Mathf.Abs(prevAboveGround) * 0.5f, 0.5f, 25f);
 
             // A ray that finds no ground within 5000 m counts as no hit.
             while (t < 5000f)
             {
                 t += step;
                 Vector3 p = ray.GetPoint(t);
-                float sign = p.y - provider.SampleHeight(p.x, p.z);
-                // A ray that starts below the ground never has prevSign > 0, so it needs to climb
+                float aboveGround = p.y - provider.SampleHeight(p.x, p.z);
+                // A ray that starts below the ground never has prevAboveGround > 0, so it needs to climb
                 // out first before any hit counts.
-                if (sign <= 0f && prevSign > 0f)
+                if (aboveGround <= 0f && prevAboveGround > 0f)
                 {
                     float lo = prevT, hi = t;
                     // Twelve halvings cut the bracket by 4096, so a 25 m step narrows to about 6
@@ -312,10 +312,10 @@ namespace MeldeTia
                     normal = SampleNormal(provider, crossing.x, crossing.z);
                     return true;
                 }
-                prevSign = sign;
+                prevAboveGround = aboveGround;
                 prevT = t;
-                // Once below ground, sign is negative and the step falls to its 0.5 m floor.
-                step = Mathf.Clamp(sign * 0.5f, 0.5f, 25f);
+                // Once below ground, aboveGround is negative and the step falls to its 0.5 m floor.
+                step = Mathf.Clamp(aboveGround * 0.5f, 0.5f, 25f);
             }
             return false;
         }
