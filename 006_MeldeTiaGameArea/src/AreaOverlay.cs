@@ -55,16 +55,16 @@ namespace MeldeTia.GameArea
             _drawHeight = system.DrawHeight;
 
             var verts = new List<Vector3>();
-            var cols = new List<Color>();
+            var colors = new List<Color>();
             var tris = new List<int>();
 
-            void Quad(Vector2Int w, Color color)
+            void Quad(Vector2Int chunk, Color color)
             {
-                Vector2 a = grid.CellMin(w), b = grid.CellMax(w);
+                Vector2 a = grid.CellMin(chunk), b = grid.CellMax(chunk);
                 int i = verts.Count;
                 verts.Add(P(a.x, a.y)); verts.Add(P(b.x, a.y));
                 verts.Add(P(b.x, b.y)); verts.Add(P(a.x, b.y));
-                for (int k = 0; k < 4; k++) cols.Add(color);
+                for (int k = 0; k < 4; k++) colors.Add(color);
                 // Winding i, i+2, i+1 faces the quad upward (+Y) under Unity's clockwise
                 // front-face rule.
                 tris.Add(i); tris.Add(i + 2); tris.Add(i + 1);
@@ -90,7 +90,7 @@ namespace MeldeTia.GameArea
                 Quad(c, hasHover && c == hover ? hoverColor : unlockableColor);
 
             _mesh.SetVertices(verts);
-            _mesh.SetColors(cols);
+            _mesh.SetColors(colors);
             _mesh.SetTriangles(tris, 0);
             _mesh.RecalculateBounds();
         }

@@ -201,9 +201,9 @@ namespace MeldeTia.GameArea
             var list = outgoing[cur];
 
             // Turn priority: turn toward (-y, x), straight on, the opposite turn, then U-turn.
-            var right = new Vector2Int(-inDir.y, inDir.x);
-            var left = new Vector2Int(inDir.y, -inDir.x);
-            var order = new[] { right, inDir, left, -inDir };
+            var left = new Vector2Int(-inDir.y, inDir.x);
+            var right = new Vector2Int(inDir.y, -inDir.x);
+            var order = new[] { left, inDir, right, -inDir };
             foreach (var want in order)
             {
                 foreach (var candidate in list)
@@ -284,7 +284,7 @@ namespace MeldeTia.GameArea
         private static List<Vector3> OutsetRing(List<Vector3> ring, float outset)
         {
             int count = ring.Count;
-            var outset2 = new List<Vector3>(count);
+            var outsetRing = new List<Vector3>(count);
             for (int i = 0; i < count; i++)
             {
                 var prev = ring[(i - 1 + count) % count];
@@ -296,10 +296,10 @@ namespace MeldeTia.GameArea
                 // (1,0,0), so the corner moves by (outset, 0, -outset) and both adjoining edges
                 // end up 'outset' further out.
                 var sum = RightNormal(dirIn) + RightNormal(dirOut);
-                outset2.Add(cur + sum * outset);
+                outsetRing.Add(cur + sum * outset);
             }
 
-            return outset2;
+            return outsetRing;
         }
 
         private static Vector3 RightNormal(Vector3 dir)
