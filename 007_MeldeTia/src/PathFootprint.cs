@@ -77,11 +77,11 @@ namespace MeldeTia
                 // Padding by the wider half plus QueryMargin keeps a piece listed in cells where
                 // its field is still slightly negative, so edges and normals near the border still
                 // find it.
-                float leaf = Mathf.Max(segs[s + 4], segs[s + 5]) + QueryMargin;
-                float minx = Mathf.Min(segs[s], segs[s + 2]) - leaf;
-                float minz = Mathf.Min(segs[s + 1], segs[s + 3]) - leaf;
-                float maxx = Mathf.Max(segs[s], segs[s + 2]) + leaf;
-                float maxz = Mathf.Max(segs[s + 1], segs[s + 3]) + leaf;
+                float pad = Mathf.Max(segs[s + 4], segs[s + 5]) + QueryMargin;
+                float minx = Mathf.Min(segs[s], segs[s + 2]) - pad;
+                float minz = Mathf.Min(segs[s + 1], segs[s + 3]) - pad;
+                float maxx = Mathf.Max(segs[s], segs[s + 2]) + pad;
+                float maxz = Mathf.Max(segs[s + 1], segs[s + 3]) + pad;
                 int cx0 = CellX(minx), cx1 = CellX(maxx), cz0 = CellZ(minz), cz1 = CellZ(maxz);
                 for (int cz = cz0; cz <= cz1; cz++)
                 {
@@ -292,7 +292,7 @@ namespace MeldeTia
             float t = len2 > 1e-6f ? Mathf.Clamp01(((x - ax) * ex + (z - az) * ez) / len2) : 0f;
             float dx = x - (ax + ex * t), dz = z - (az + ez * t);
             float d = Mathf.Sqrt(dx * dx + dz * dz);
-            float forward = Mathf.Lerp(_segs[i + 4], _segs[i + 5], t) - d;
+            float field = Mathf.Lerp(_segs[i + 4], _segs[i + 5], t) - d;
             int flags = (int)_segs[i + 6];
             if (flags != 0 && len2 > 1e-6f)
             {
@@ -301,17 +301,17 @@ namespace MeldeTia
                 if ((flags & 1) != 0)
                 {
                     float depth = (x - ax) * ux + (z - az) * uz;
-                    if (depth < forward) forward = depth;
+                    if (depth < field) field = depth;
                     if (depth < capDepth) capDepth = depth;
                 }
                 if ((flags & 2) != 0)
                 {
                     float depth = (bx - x) * ux + (bz - z) * uz;
-                    if (depth < forward) forward = depth;
+                    if (depth < field) field = depth;
                     if (depth < capDepth) capDepth = depth;
                 }
             }
-            return forward;
+            return field;
         }
 
         /// <summary>True on the back portion of a paved square end cap.</summary>

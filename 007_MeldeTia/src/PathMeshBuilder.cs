@@ -273,16 +273,16 @@ namespace MeldeTia
         {
             float f = fp.Sample2(x, z, out int t0, out int t1, out float et);
             // A negative type index is clamped to layer 0.
-            int ui = Mathf.Max(0, t0);
+            int layer0 = Mathf.Max(0, t0);
             if (t1 < 0)
             {
-                return new Vector4(ui, ui, 0f, 0f);
+                return new Vector4(layer0, layer0, 0f, 0f);
             }
             // Blend weight goes from 0.5 where the field equals et down to 0 one feather width
             // inside. Example: feather 1 with f - et = 0.4 gives 0.5 * 0.6 = 0.3. The floor of
             // 0.01 keeps a zero feather from dividing by zero.
             float b = 0.5f * Mathf.Clamp01(1f - (f - et) / Mathf.Max(0.01f, feather));
-            return new Vector4(ui, t1, b, 0f);
+            return new Vector4(layer0, t1, b, 0f);
         }
 
         /// <summary>
@@ -454,13 +454,13 @@ namespace MeldeTia
             if (!closed && n >= 2) { normN[n - 1] = normN[n - 2]; }
             // Per-point outward normals from the footprint: at junctions and outside corners the
             // neighbouring segment normals need not point outward.
-            Vector2[] vetSmooth = new Vector2[n];
+            Vector2[] vertN = new Vector2[n];
             for (int i = 0; i < n; i++)
             {
                 Vector2 o = fp.OutwardNormal(pts[i].x, pts[i].y);
                 // Falls back to the segment normal when the footprint gives no usable outward
                 // direction at that point.
-                vetSmooth[i] = o.sqrMagnitude > 1e-8f ? o : normN[Mathf.Min(i, segs - 1)];
+                vertN[i] = o.sqrMagnitude > 1e-8f ? o : normN[Mathf.Min(i, segs - 1)];
             }
             Vector3 up = Vector3.up;
             Vector3[] oH = new Vector3[n], iH = new Vector3[n], oT = new Vector3[n], iT = new Vector3[n];
@@ -478,7 +478,7 @@ namespace MeldeTia
                 Vector3 innerBase = Drape(pts[i], height, lift);
                 // The curb reaches inward from the contour by the curb width, against the outward
                 // normal, so it sits on the path side of the edge.
-                Vector3 outerBase = Drape(pts[i] - vetSmooth[i] * w, height, lift);
+                Vector3 outerBase = Drape(pts[i] - vertN[i] * w, height, lift);
                 oH[i] = innerBase; oT[i] = outerBase;
                 iH[i] = innerBase + up * h; iT[i] = outerBase + up * h;
             }
@@ -492,7 +492,7 @@ namespace MeldeTia
                     runU = 0f;
                     continue;
                 }
-                Vector2 nrm = vetSmooth[i] + vetSmooth[i1];
+                Vector2 nrm = vertN[i] + vertN[i1];
                 nrm = nrm.sqrMagnitude > 1e-8f ? nrm.normalized : normN[i];
                 Vector3 nOut = new Vector3(nrm.x, 0f, nrm.y);
                 Vector3 nIn = -nOut;

@@ -44,20 +44,20 @@ namespace MeldeTia
             if (net == null) return;
             // Maps each node to its list position so segments can be stored as indices.
             var index = new Dictionary<PathNode, int>();
-            var nreadonly = net.Nodes;
-            for (int i = 0; i < nreadonly.Count; i++)
+            var liveNodes = net.Nodes;
+            for (int i = 0; i < liveNodes.Count; i++)
             {
-                index[nreadonly[i]] = i;
+                index[liveNodes[i]] = i;
                 nodes.Add(new NodeData
                 {
-                    position = nreadonly[i].Position,
-                    hasTangent = nreadonly[i].HasTangent,
-                    tangent = nreadonly[i].Tangent,
-                    width = nreadonly[i].Width,
-                    locked = nreadonly[i].Locked,
-                    allowAttach = nreadonly[i].AllowAttach,
-                    nonNavigable = nreadonly[i].NonNavigable,
-                    squareEnd = nreadonly[i].SquareEnd,
+                    position = liveNodes[i].Position,
+                    hasTangent = liveNodes[i].HasTangent,
+                    tangent = liveNodes[i].Tangent,
+                    width = liveNodes[i].Width,
+                    locked = liveNodes[i].Locked,
+                    allowAttach = liveNodes[i].AllowAttach,
+                    nonNavigable = liveNodes[i].NonNavigable,
+                    squareEnd = liveNodes[i].SquareEnd,
                 });
             }
 

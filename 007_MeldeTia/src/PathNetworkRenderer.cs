@@ -1166,9 +1166,9 @@ namespace MeldeTia
             const int segments = 48;
             const float innerRadius = 0.78f;
             const float outerRadius = 1.0f;
-            var verts = new System.Collections.Generic.List<Vector3>(segments * 2);
-            var norms = new System.Collections.Generic.List<Vector3>(segments * 2);
-            var tris = new System.Collections.Generic.List<int>(segments * 6);
+            var verts = new List<Vector3>(segments * 2);
+            var norms = new List<Vector3>(segments * 2);
+            var tris = new List<int>(segments * 6);
 
             for (int i = 0; i < segments; i++)
             {
@@ -1305,7 +1305,7 @@ namespace MeldeTia
             SafeDestroy(_ringMesh);
         }
 
-        private static void SafeDestroy(UnityEngine.Object o)
+        private static void SafeDestroy(Object o)
         {
             if (o == null)
             {

@@ -56,9 +56,9 @@ namespace MeldeTia
                 terrain.UnregisterPaintOverlay(this);
                 // The old footprint's area is repainted after unregistering, so the road's paint
                 // disappears from the terrain.
-                var formerReach = _footprint;
-                if (formerReach != null)
-                    terrain.RefreshPaintRegion(formerReach.MinX, formerReach.MinZ, formerReach.MaxX, formerReach.MaxZ);
+                var formerFootprint = _footprint;
+                if (formerFootprint != null)
+                    terrain.RefreshPaintRegion(formerFootprint.MinX, formerFootprint.MinZ, formerFootprint.MaxX, formerFootprint.MaxZ);
             }
             _footprint = null;
             _pendingTiles.Clear();     // stale tiles from a session that's gone
@@ -104,10 +104,10 @@ namespace MeldeTia
 
         void Rebuild(PathNetwork net)
         {
-            var formerReach = _footprint;
+            var formerFootprint = _footprint;
             float formerMaxReach = _maxReach;
-            var newReach = BuildFootprint(net);
-            _footprint = newReach;
+            var newFootprint = BuildFootprint(net);
+            _footprint = newFootprint;
 
             // Must run before _builtRevision is updated, since it asks for changes after the last
             // built revision.
@@ -122,8 +122,8 @@ namespace MeldeTia
             // No change log covers it — invalidate the union of the old and new footprints.
             minX = minZ = float.MaxValue; maxX = maxZ = float.MinValue;
             // Covering the old footprint too is what clears paint from removed roads.
-            Union(formerReach, ref minX, ref minZ, ref maxX, ref maxZ);
-            Union(newReach,  ref minX, ref minZ, ref maxX, ref maxZ);
+            Union(formerFootprint, ref minX, ref minZ, ref maxX, ref maxZ);
+            Union(newFootprint, ref minX, ref minZ, ref maxX, ref maxZ);
             // Both footprints null leaves the bounds inverted, so nothing is refreshed.
             if (minX <= maxX) EnqueueRefresh(minX, minZ, maxX, maxZ);
         }
@@ -205,7 +205,7 @@ namespace MeldeTia
                 float hb = 0.5f * PathFootprint.EffectiveWidth(s.B, type) + extra;
                 // The layer index is stored as a float in the capsule array and cast back on
                 // query.
-                float outer = Mathf.Max(0, type.paintLayerIndex);
+                float layer = Mathf.Max(0, type.paintLayerIndex);
                 // Square caps only apply at true dead ends; a square-end node joined to others
                 // keeps round joints.
                 bool sqA = s.A != null && s.A.SquareEnd && net.Degree(s.A) == 1;
@@ -241,7 +241,7 @@ namespace MeldeTia
                     // A square cap's corners lie up to √2 half-widths from its end, on a diagonal road.
                     if (cap > 0f) { c *= 1.41422f; if (c > _maxReach) _maxReach = c; }
                     segs.Add(a.x); segs.Add(a.z); segs.Add(b.x); segs.Add(b.z);
-                    segs.Add(h0); segs.Add(h1); segs.Add(outer); segs.Add(cap);
+                    segs.Add(h0); segs.Add(h1); segs.Add(layer); segs.Add(cap);
                     Expand(a.x, a.z, c); Expand(b.x, b.z, c);
                 }
             }
@@ -255,7 +255,7 @@ namespace MeldeTia
         {
             var f = _footprint;
             // Any hit paints at full weight; there is no soft edge.
-            if (f != null && f.TryGetLayer(worldX, worldZ, out byte outer)) { layer = outer; weight = 255; return true; }
+            if (f != null && f.TryGetLayer(worldX, worldZ, out byte hitLayer)) { layer = hitLayer; weight = byte.MaxValue; return true; }
             layer = 0; weight = 0;
             return false;
         }
@@ -343,7 +343,7 @@ namespace MeldeTia
                         else                     { float hv = Mathf.Lerp(h0, h1, along / len); inside = perp2 <= hv * hv; }
                         // The first capsule hit wins, so where roads of different layers overlap,
                         // insertion order decides.
-                        if (inside) { layer = (byte)Mathf.Clamp((int)_segs[o + 6], 0, 255); return true; }
+                        if (inside) { layer = (byte)Mathf.Clamp((int)_segs[o + 6], 0, byte.MaxValue); return true; }
                     }
                 return false;
             }

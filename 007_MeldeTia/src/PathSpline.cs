@@ -142,9 +142,9 @@ namespace MeldeTia
             PathNode a = null;
             PathNode b = null;
             int degree = 0;
-            // most tracks the smallest dot product. The pair of neighbours with the widest angle
+            // minDot tracks the smallest dot product. The pair of neighbours with the widest angle
             // sets the through direction across the node.
-            float most = float.MaxValue;
+            float minDot = float.MaxValue;
             var around = new List<PathNode>();
             foreach (var seg in net.Segments)
             {
@@ -168,11 +168,11 @@ namespace MeldeTia
                     Vector3 u = Flat(around[i].Position - node.Position).normalized;
                     Vector3 v = Flat(around[k].Position - node.Position).normalized;
                     float dot = Vector3.Dot(u, v);
-                    if (dot < most) { most = dot; a = around[i]; b = around[k]; }
+                    if (dot < minDot) { minDot = dot; a = around[i]; b = around[k]; }
                 }
-            Vector3 cross = Flat(b.Position - a.Position);
-            node.HasTangent = cross.sqrMagnitude > 1e-6f;
-            if (node.HasTangent) node.Tangent = cross.normalized;
+            Vector3 through = Flat(b.Position - a.Position);
+            node.HasTangent = through.sqrMagnitude > 1e-6f;
+            if (node.HasTangent) node.Tangent = through.normalized;
         }
 
         public static void BakeAll(PathNetwork net)

@@ -33,7 +33,7 @@ namespace MeldeTia
         [SerializeField] float minWidth = 0.5f;
 
         [SerializeField, HideInInspector] PathNetworkData data = new PathNetworkData();
-        [System.NonSerialized] PathNetwork _network;
+        [NonSerialized] PathNetwork _network;
 
         PathMode _mode = PathMode.PlacePath;
         int _selectedType;
@@ -644,9 +644,9 @@ namespace MeldeTia
                     // Atan2(x, z) measures the heading from +Z toward +X. With a 15° step, a 37°
                     // heading snaps to 30°.
                     float angle = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-                    float stepRad = Mathf.Round(angle / angleStepDegrees) * angleStepDegrees * Mathf.Deg2Rad;
-                    p.x = o.x + Mathf.Sin(stepRad) * len;
-                    p.z = o.z + Mathf.Cos(stepRad) * len;
+                    float snappedRad = Mathf.Round(angle / angleStepDegrees) * angleStepDegrees * Mathf.Deg2Rad;
+                    p.x = o.x + Mathf.Sin(snappedRad) * len;
+                    p.z = o.z + Mathf.Cos(snappedRad) * len;
                 }
             }
             p.y = SampleHeight(p.x, p.z);
@@ -707,22 +707,22 @@ namespace MeldeTia
 
             float t = 0f;
             float prevDelta = ray.origin.y - provider.SampleHeight(ray.origin.x, ray.origin.z);
-            float stepLength = 0f;
+            float distance = 0f;
             // Step is half the current clearance, clamped to 0.5..25. For example, 30 units above
             // the ground gives a 15-unit step, and 200 units above gives 25.
             float step = Mathf.Clamp(Mathf.Abs(prevDelta) * 0.5f, 0.5f, 25f);
 
-            while (stepLength < 5000f)
+            while (distance < 5000f)
             {
-                stepLength += step;
-                Vector3 p = ray.GetPoint(stepLength);
+                distance += step;
+                Vector3 p = ray.GetPoint(distance);
                 float delta = p.y - provider.SampleHeight(p.x, p.z);
                 // Only a crossing from positive to non-positive clearance counts, so the first
                 // surface the ray enters wins even if the ray later comes out the other side of a
                 // hill.
                 if (delta <= 0f && prevDelta > 0f)
                 {
-                    float lo = t, hi = stepLength;
+                    float lo = t, hi = distance;
                     // Twelve halvings shrink the bracket to 1/4096 of one step. A 25-unit step
                     // ends up under 0.01 units wide.
                     for (int i = 0; i < 12; i++)
@@ -737,7 +737,7 @@ namespace MeldeTia
                     hit = new Vector3(refined.x, provider.SampleHeight(refined.x, refined.z), refined.z);
                     return true;
                 }
-                t = stepLength;
+                t = distance;
                 prevDelta = delta;
                 // Delta is positive here because a non-positive delta after a positive one has
                 // already returned. The clamp still keeps the step at least 0.5, so the loop
