@@ -172,8 +172,7 @@ namespace MeldeTia
 
         private static bool AnyEntry()
         {
-            var spawns = CharacterSpawnPoint.All;
-            foreach (var s in spawns)
+            foreach (var s in CharacterSpawnPoint.All)
             {
                 if (s != null && s.IsEntry)
                 {

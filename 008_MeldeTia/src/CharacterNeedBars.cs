@@ -91,10 +91,10 @@ namespace MeldeTia
 
             int count = _order.Count;
             // Total stack height, e.g. 3 bars: 3*0.09 + 2*0.04 = 0.35 m.
-            float top = count * barHeight + (count - 1) * barGap;
+            float stackHeight = count * barHeight + (count - 1) * barGap;
             // Centre of the top bar so the stack is centred on the root, e.g. 0.175 - 0.045 =
             // 0.13.
-            float startY = top * 0.5f - barHeight * 0.5f;
+            float startY = stackHeight * 0.5f - barHeight * 0.5f;
             // The quad's pivot is its left edge, so shrinking the x scale drains the bar toward
             // the left.
             float left = -barWidth * 0.5f;
@@ -106,8 +106,7 @@ namespace MeldeTia
                 Color fill = _order[i] != null ? _order[i].barColor : Color.white;
                 // Pushed slightly toward -Z so the fill draws in front of the background quad
                 // without z-fighting.
-                Transform fillT = CreateQuad(new Vector3(left, y, -0.004f), new Vector3(barWidth, barHeight, 1f), fill);
-                _fills.Add(fillT);
+                _fills.Add(CreateQuad(new Vector3(left, y, -0.004f), new Vector3(barWidth, barHeight, 1f), fill));
             }
 
             _built = true;

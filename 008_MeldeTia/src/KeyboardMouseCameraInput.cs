@@ -9,10 +9,10 @@ namespace MeldeTia
         private const float WheelDeltaPerNotch = 120f;
         private const float NotchScaleThreshold = 10f;
 
-        private readonly global::GameInput _input;
+        private readonly GameInput _input;
         private readonly Settings _settings;
 
-        public KeyboardMouseCameraInput(global::GameInput input, Settings settings)
+        public KeyboardMouseCameraInput(GameInput input, Settings settings)
         {
             _input = input;
             _settings = settings ?? new Settings();

@@ -542,8 +542,8 @@ namespace MeldeTia
                     continue;
                 }
 
-                Vector3 a = b.LocalToWorld((Vector3)wall.NodeA.Position);
-                Vector3 c = b.LocalToWorld((Vector3)wall.NodeB.Position);
+                Vector3 a = b.LocalToWorld(wall.NodeA.Position);
+                Vector3 c = b.LocalToWorld(wall.NodeB.Position);
                 _obstacles.Add(new NavObstacle(a.x, a.z, c.x, c.z, level, DoorSpans(b, wall)));
 
                 encompass(a.x, a.z);
@@ -604,7 +604,7 @@ namespace MeldeTia
                 }
 
                 // A stair starts on its lower cell's level and leads to the level above.
-                Vector3 lower = b.LocalToWorld((Vector3)stair.LowerCell);
+                Vector3 lower = b.LocalToWorld(stair.LowerCell);
                 _stairs.Add(new NavStairData(new Vector3Int(
                     Mathf.FloorToInt(lower.x),
                     level,
@@ -634,8 +634,8 @@ namespace MeldeTia
                 return null;
             }
 
-            Vector3 a = (Vector3)wall.NodeA.Position;
-            Vector3 c = (Vector3)wall.NodeB.Position;
+            Vector3 a = wall.NodeA.Position;
+            Vector3 c = wall.NodeB.Position;
             // The axis is built from local node positions, and opening centres are projected
             // against the same local start, so spans are distances along the wall from NodeA.
             Vector2 axis = new Vector2(c.x - a.x, c.z - a.z);
@@ -803,7 +803,7 @@ namespace MeldeTia
             Vector2[] polygon = new Vector2[loop.Count];
             for (int i = 0; i < loop.Count; i++)
             {
-                Vector3 world = b.LocalToWorld((Vector3)loop[i].Position);
+                Vector3 world = b.LocalToWorld(loop[i].Position);
                 polygon[i] = new Vector2(world.x, world.z);
             }
 
@@ -943,12 +943,12 @@ namespace MeldeTia
         private sealed class PathCostField : INavCostField
         {
             private readonly PathFootprint _footprint;
-            private readonly float _offPath;
+            private readonly float _offPathCost;
 
-            public PathCostField(PathFootprint footprint, float offPath)
+            public PathCostField(PathFootprint footprint, float offPathCost)
             {
                 _footprint = footprint;
-                _offPath = offPath;
+                _offPathCost = offPathCost;
             }
 
             /// <summary>
@@ -959,7 +959,7 @@ namespace MeldeTia
             {
                 // A finite off-path weight keeps cells without path coverage walkable, only
                 // dearer.
-                return _footprint.Sample(x + 0.5f, z + 0.5f, out _) > 0f ? 1f : _offPath;
+                return _footprint.Sample(x + 0.5f, z + 0.5f, out _) > 0f ? 1f : _offPathCost;
             }
         }
     }
