@@ -105,9 +105,6 @@ namespace MeldeTia.Terrain
         {
             int bw = x1 - x0 + 1;
             int bh = z1 - z0 + 1;
-            // Named as an inverse but holds the texel spacing itself, so the normal samples sit
-            // one texel away on each side.
-            float invStep = step;
             var overlay = (source as EditableHeightSource)?.HeightOverlay;
 
             float[] hBlock = new float[bw * bh];
@@ -121,7 +118,7 @@ namespace MeldeTia.Terrain
                 for (int bx = 0; bx < bw; bx++)
                 {
                     float x = ox + (x0 + bx) * step;
-                    SampleTexel(source, overlay, x, z, invStep, out float h, out ushort nx, out ushort nz);
+                    SampleTexel(source, overlay, x, z, step, out float h, out ushort nx, out ushort nz);
                     hBlock[rowOfs + bx] = h;
                     int ni = (rowOfs + bx) * 2;
                     nBlock[ni] = nx;
@@ -161,7 +158,6 @@ namespace MeldeTia.Terrain
             float step = size / (res - 1);
             float ox = origin.x;
             float oz = origin.z;
-            float invStep = step;
             var overlay = (source as EditableHeightSource)?.HeightOverlay;
 
             Parallel.For(0, res, z =>
@@ -171,7 +167,7 @@ namespace MeldeTia.Terrain
                 for (int x = 0; x < res; x++)
                 {
                     float wx = ox + x * step;
-                    SampleTexel(source, overlay, wx, wz, invStep, out float h, out ushort nx, out ushort nz);
+                    SampleTexel(source, overlay, wx, wz, step, out float h, out ushort nx, out ushort nz);
                     heights[row + x] = h;
                     int n = (row + x) * 2;
                     normals[n] = nx;

@@ -62,7 +62,7 @@ namespace MeldeTia.Terrain
             var mesh = new Mesh { name = name };
             // Above 65535 vertices 16-bit indices would wrap. For example, 257 verts per side
             // gives 66049 core vertices and needs UInt32.
-            mesh.indexFormat = positions.Count > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
+            mesh.indexFormat = positions.Count > ushort.MaxValue ? IndexFormat.UInt32 : IndexFormat.UInt16;
             mesh.SetVertices(positions);
             mesh.SetTriangles(triangles, 0);
             // Heights come only from the shader, so a tight bounds box would wrongly cull

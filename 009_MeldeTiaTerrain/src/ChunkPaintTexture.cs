@@ -99,7 +99,7 @@ namespace MeldeTia.Terrain
         static bool SamplePaint(TerrainEditData data, TerrainConfig config,
                                 float worldX, float worldZ, out byte layer, out byte weight)
         {
-            layer = 255;
+            layer = TerrainEditData.NoPaint;
             weight = 0;
             var coord = config.WorldToTile(worldX, worldZ);
             if (!data.TryGet(coord, out var chunk) || chunk.paintLayer == null || chunk.paintWeight == null) return false;
@@ -112,7 +112,7 @@ namespace MeldeTia.Terrain
             int i = tz * res + tx;
             byte chunkLayer = chunk.paintLayer[i];
             // Layer 255 marks an unpainted texel in the persisted data.
-            if (chunkLayer == 255) return false;
+            if (chunkLayer == TerrainEditData.NoPaint) return false;
             layer = chunkLayer;
             weight = chunk.paintWeight[i];
             return true;

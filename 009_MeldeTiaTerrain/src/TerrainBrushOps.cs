@@ -160,13 +160,13 @@ namespace MeldeTia.Terrain
                     float reduced = weight - amount;
                     if (reduced <= 0f)
                     {
-                        paintLayer[i] = 255;
+                        paintLayer[i] = TerrainEditData.NoPaint;
                         paintWeight[i] = 0;
                     }
                     else
                         paintWeight[i] = (byte)reduced;
                 }
-                else if (layer == layerIndex || layer == 255)
+                else if (layer == layerIndex || layer == TerrainEditData.NoPaint)
                 {
                     paintLayer[i] = (byte)layerIndex;
                     // The sum is capped at 255 so the byte cast cannot wrap.

@@ -11,7 +11,7 @@ namespace MeldeTia.Terrain
     /// </summary>
     public class TerrainChunkRenderer
     {
-        readonly TerrainConfig _settings;
+        readonly TerrainConfig _config;
         readonly Material _material;
         readonly Mesh _template;
         readonly float _texelUV;
@@ -33,7 +33,7 @@ namespace MeldeTia.Terrain
 
         public TerrainChunkRenderer(TerrainConfig config, Material material)
         {
-            _settings = config;
+            _config = config;
             _material = material;
             _template = ChunkMeshFactory.BuildNodeTemplate(config);
             // Spacing between neighbouring vertices in the unit template's UV space. With
@@ -83,7 +83,7 @@ namespace MeldeTia.Terrain
                 _mpb.SetVector(ChunkOriginId, new Vector4(node.WorldOrigin.x, node.WorldOrigin.z, 0f, 0f));
                 _mpb.SetFloat(ChunkSizeId, node.Size);
                 _mpb.SetFloat(TexelUVId, _texelUV);
-                _mpb.SetFloat(MaxHeightId, _settings.maxHeight);
+                _mpb.SetFloat(MaxHeightId, _config.maxHeight);
 
                 // The same block is reused and overwritten for each chunk. This only works because
                 // every property is set again before each draw.

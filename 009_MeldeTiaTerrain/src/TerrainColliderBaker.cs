@@ -18,7 +18,7 @@ namespace MeldeTia.Terrain
             go.transform.position = chunk.WorldOrigin;
             var data = new TerrainData { heightmapResolution = config.nodeResolution };
             data.size = new Vector3(chunk.Size, config.maxHeight, chunk.Size);
-            go.AddComponent<UnityEngine.TerrainCollider>().terrainData = data;
+            go.AddComponent<TerrainCollider>().terrainData = data;
             Rebake(go, chunk, config, source);
             return go;
         }
@@ -27,7 +27,7 @@ namespace MeldeTia.Terrain
         {
             // The rebake fails when there is no collider object, no TerrainCollider or no
             // TerrainData, and the caller gets false.
-            if (colliderObject == null || !colliderObject.TryGetComponent<UnityEngine.TerrainCollider>(out var col) || col.terrainData == null) return false;
+            if (colliderObject == null || !colliderObject.TryGetComponent<TerrainCollider>(out var col) || col.terrainData == null) return false;
 
             int res = config.nodeResolution;
             var data = col.terrainData;
@@ -65,7 +65,7 @@ namespace MeldeTia.Terrain
             if (colliderObject == null) return;
             // The TerrainData is destroyed first. Destroying the object alone would leave the data
             // asset orphaned.
-            if (colliderObject.TryGetComponent<UnityEngine.TerrainCollider>(out var col) && col.terrainData != null)
+            if (colliderObject.TryGetComponent<TerrainCollider>(out var col) && col.terrainData != null)
                 TerrainObjects.Destroy(col.terrainData);
             TerrainObjects.Destroy(colliderObject);
         }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
@@ -105,7 +106,7 @@ namespace MeldeTia.Terrain
         /// Reused scatter queue, cleared at the start of each Update so the steady state allocates
         /// nothing.
         /// </summary>
-        private readonly System.Collections.Generic.List<TerrainChunk> _pending = new System.Collections.Generic.List<TerrainChunk>();
+        private readonly List<TerrainChunk> _pending = new List<TerrainChunk>();
         private RenderParams _renderParams;
 
         private Vector3 _camPos;
@@ -171,7 +172,7 @@ namespace MeldeTia.Terrain
         /// first), and releases nodes that left range.
         /// Must run after selection and heightmap invalidation, before rendering.
         /// </summary>
-        public void Update(Vector3 cameraPosition, System.Collections.Generic.IReadOnlyList<TerrainChunk> selected, bool drainAll)
+        public void Update(Vector3 cameraPosition, IReadOnlyList<TerrainChunk> selected, bool drainAll)
         {
             _camPos = cameraPosition;
             _grassNodeCount = 0;
@@ -290,7 +291,6 @@ namespace MeldeTia.Terrain
             // e.g. a node 4 times the root size gets a width scale of 2.
             var widthScale = Mathf.Sqrt(Mathf.Max(1f, node.Size / rootSize));
 
-            var height = _config.nodeResolution;
             var hasPaint = node.PaintTexture != null;
             _scatter.SetBuffer(_kernel, InstancesId, node.GrassInstances);
             _scatter.SetTexture(_kernel, HeightMapId, node.HeightTexture);
@@ -299,7 +299,7 @@ namespace MeldeTia.Terrain
             _scatter.SetTexture(_kernel, PaintMapId, hasPaint ? node.PaintTexture : _emptyPaint);
             _scatter.SetVector(ChunkOriginId, new Vector4(node.WorldOrigin.x, node.WorldOrigin.z, 0f, 0f));
             _scatter.SetFloat(ChunkSizeId, node.Size);
-            _scatter.SetInt(HeightResId, height);
+            _scatter.SetInt(HeightResId, _config.nodeResolution);
             _scatter.SetInt(PaintResId, hasPaint ? node.PaintTexture.width : 1);
             _scatter.SetInt(PerSideId, perSide);
             _scatter.SetFloat(JitterId, Mathf.Clamp01(_settings.jitter));
@@ -369,7 +369,7 @@ namespace MeldeTia.Terrain
         /// Called once per rendering context after <see cref="Update"/> has run for the current frame,
         /// so several contexts in one frame don't re-run the scatter work (only this submission).
         /// </summary>
-        public void Render(Camera camera, System.Collections.Generic.IReadOnlyList<TerrainChunk> selected)
+        public void Render(Camera camera, IReadOnlyList<TerrainChunk> selected)
         {
             // Density and layer validity are not rechecked; Update has already released nodes when
             // those fail.
@@ -377,9 +377,9 @@ namespace MeldeTia.Terrain
 
             GeometryUtility.CalculateFrustumPlanes(camera, _frustum);
             _renderParams.camera = camera;
-            for (var node = 0; node < selected.Count; node++)
+            for (var i = 0; i < selected.Count; i++)
             {
-                var chunk = selected[node];
+                var chunk = selected[i];
                 // HasGrass alone is not enough, since a node can hold buffers that have not been
                 // scattered yet.
                 if (!chunk.HasGrass || !chunk.GrassReady) continue;
@@ -446,7 +446,7 @@ namespace MeldeTia.Terrain
             {
                 _argsTemplate[0] = _bladeMesh.GetIndexCount(0);
                 _argsTemplate[2] = _bladeMesh.GetIndexStart(0);
-                _argsTemplate[3] = (uint)_bladeMesh.GetBaseVertex(0);
+                _argsTemplate[3] = _bladeMesh.GetBaseVertex(0);
             }
         }
 

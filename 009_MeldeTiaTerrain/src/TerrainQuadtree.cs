@@ -97,15 +97,15 @@ namespace MeldeTia.Terrain
             {
                 int cx = x * 2;
                 int cy = y * 2;
-                int child = level + 1;
+                int childLevel = level + 1;
 
                 // Non-short-circuit so every missing child gets queued for building.
-                if (ChildReady(child, cx, cy) & ChildReady(child, cx + 1, cy) & ChildReady(child, cx, cy + 1) & ChildReady(child, cx + 1, cy + 1))
+                if (ChildReady(childLevel, cx, cy) & ChildReady(childLevel, cx + 1, cy) & ChildReady(childLevel, cx, cy + 1) & ChildReady(childLevel, cx + 1, cy + 1))
                 {
-                    Select(child, cx, cy);
-                    Select(child, cx + 1, cy);
-                    Select(child, cx, cy + 1);
-                    Select(child, cx + 1, cy + 1);
+                    Select(childLevel, cx, cy);
+                    Select(childLevel, cx + 1, cy);
+                    Select(childLevel, cx, cy + 1);
+                    Select(childLevel, cx + 1, cy + 1);
                     return;
                 }
             }

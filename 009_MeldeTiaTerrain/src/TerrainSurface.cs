@@ -48,22 +48,22 @@ namespace MeldeTia.Terrain
             for (int i = 0; i < Max; i++)
             {
                 // Inactive slots get neutral default values.
-                TerrainLayer L = i < count ? catalog.GetActive(i) : null;
-                if (L != null)
+                TerrainLayer layer = i < count ? catalog.GetActive(i) : null;
+                if (layer != null)
                 {
                     // Tiling is kept at 0.01 or more, and blends at 0.001 or more, which rules out
                     // zero or negative values for the shader.
-                    float tx = Mathf.Max(0.01f, L.tiling.x);
-                    float ty = Mathf.Max(0.01f, L.tiling.y);
-                    TilingOffset[i] = new Vector4(tx, ty, L.offset.x, L.offset.y);
+                    float tx = Mathf.Max(0.01f, layer.tiling.x);
+                    float ty = Mathf.Max(0.01f, layer.tiling.y);
+                    TilingOffset[i] = new Vector4(tx, ty, layer.offset.x, layer.offset.y);
 
                     // Height/slope ranges are (min, max, blend, flag); the flags are triplanar and has-normal-map.
-                    Height[i] = new Vector4(L.heightMin, L.heightMax, Mathf.Max(0.001f, L.heightBlend), L.triplanar ? 1f : 0f);
-                    Slope[i] = new Vector4(L.slopeMin, L.slopeMax, Mathf.Max(0.001f, L.slopeBlend), L.normalMap != null ? 1f : 0f);
+                    Height[i] = new Vector4(layer.heightMin, layer.heightMax, Mathf.Max(0.001f, layer.heightBlend), layer.triplanar ? 1f : 0f);
+                    Slope[i] = new Vector4(layer.slopeMin, layer.slopeMax, Mathf.Max(0.001f, layer.slopeBlend), layer.normalMap != null ? 1f : 0f);
                     // The z component is 0 for paint-only layers, which keeps them out of
                     // procedural placement; inactive slots also use 0.
-                    Pbr[i] = new Vector4(L.metallic, L.smoothness, L.paintOnly ? 0f : 1f, 0f);
-                    Color t = L.tint;
+                    Pbr[i] = new Vector4(layer.metallic, layer.smoothness, layer.paintOnly ? 0f : 1f, 0f);
+                    Color t = layer.tint;
                     Tint[i] = new Vector4(t.r, t.g, t.b, t.a);
                 }
                 else
