@@ -178,7 +178,7 @@ namespace MeldeTia
             {
                 // 32767 is the largest value sortingOrder accepts, so no other canvas can outrank
                 // it.
-                canvas.sortingOrder = 32767;
+                canvas.sortingOrder = short.MaxValue;
             }
 
             // Includes inactive children, so a status label hidden in the prefab is still found.

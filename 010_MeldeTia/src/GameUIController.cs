@@ -554,7 +554,7 @@ namespace MeldeTia
             TypeList tl = tool.Types != null ? tool.Types() : default(TypeList);
             if (tl.Options == null || tl.Options.Count == 0) { HideTypeMenu(); return; }
             
-            Button select = null;
+            Button selectedButton = null;
             foreach (var option in tl.Options)
             {
                 // Copies for each pass of the loop, so each button's handler keeps its own option
@@ -572,19 +572,19 @@ namespace MeldeTia
                 });
                 captured = btn;
                 _typeButtons.Add(btn);
-                if (opt.Index == tl.Current) select = btn;
+                if (opt.Index == tl.Current) selectedButton = btn;
             }
 
             
             // The current index may belong to an entry that was filtered out or no longer exists.
             // In that case the first listed option is pushed to the controller, so the highlighted
             // button and the tool agree.
-            if (select == null)                                     // current index isn't present
+            if (selectedButton == null)                             // current index isn't present
             {
                 tl.Select?.Invoke(tl.Options[0].Index);
-                select = _typeButtons[0];
+                selectedButton = _typeButtons[0];
             }
-            HighlightSelected(_typeButtons, select);
+            HighlightSelected(_typeButtons, selectedButton);
             _typeMenu.gameObject.SetActive(true);
         }
 
@@ -663,17 +663,17 @@ namespace MeldeTia
 
         void BuildPathOptions(RectTransform row)
         {
-            var plugin = Paths();
-            if (plugin == null) return;
+            var pathTool = Paths();
+            if (pathTool == null) return;
 
-            CreateToggle(row, "Angle Lock", plugin.AngleSnap, on => { var p = Paths(); if (p != null) p.SetAngleSnap(on); });
+            CreateToggle(row, "Angle Lock", pathTool.AngleSnap, on => { var p = Paths(); if (p != null) p.SetAngleSnap(on); });
             // The step is limited to between 1 and 90 degrees. Values are written straight to the
             // controller while dragging.
-            CreateSlider(row, "Angle", 1f, 90f, plugin.AngleStep, v => { var p = Paths(); if (p != null) p.AngleStep = v; });
+            CreateSlider(row, "Angle", 1f, 90f, pathTool.AngleStep, v => { var p = Paths(); if (p != null) p.AngleStep = v; });
 
             // A non-positive CurrentWidth means no width has been set by hand, so the slider
             // starts at the selected type's width.
-            float currentWidth = plugin.CurrentWidth > 0f ? plugin.CurrentWidth : plugin.CurrentTypeWidth();
+            float currentWidth = pathTool.CurrentWidth > 0f ? pathTool.CurrentWidth : pathTool.CurrentTypeWidth();
             CreateSlider(row, "Size", 0.5f, 20f, currentWidth, v => { var p = Paths(); if (p != null) p.CurrentWidth = v; });
         }
 
