@@ -181,9 +181,8 @@ namespace MeldeTia.Walls
             // Pillars stand upright as authored: a Y length axis is the wall's alone, and a pillar
             // turns its Z along the path instead.
             Vector3 pillarLength = wallLengthAxis == Axis.Y ? Vector3.forward : lengthAxis;
-            foreach (var pillarInst in pillars)
+            foreach (var inst in pillars)
             {
-                var inst = pillarInst;
                 // Accumulated directions can cancel to zero, e.g. a segment doubling straight
                 // back; then the first span's direction is used, or world forward if there are no
                 // spans.
