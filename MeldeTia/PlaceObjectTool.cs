@@ -202,8 +202,8 @@ namespace MeldeTia
             return true;
         }
 
-        /// <summary>Outward normal for the object: away from the building interior when only
-        /// the opposite side is inside, otherwise the wall's left-hand normal.</summary>
+        /// <summary>Facing for the object: towards the side of the wall that is inside the
+        /// building, or the wall's left-hand normal when both sides or neither side are.</summary>
         private Vector3 WallFacing(Vector3 center, Vector3 dir, int floorY)
         {
             Vector3 n = new Vector3(-dir.z, 0f, dir.x);
@@ -211,7 +211,7 @@ namespace MeldeTia
             bool pos = IsInsideBuilding(center.x + n.x * 0.3f, center.z + n.z * 0.3f, floorY);
             bool neg = IsInsideBuilding(center.x - n.x * 0.3f, center.z - n.z * 0.3f, floorY);
             // When both sides or neither side are inside, the left-hand normal is used.
-            return (pos && !neg) ? -n : n;
+            return (neg && !pos) ? -n : n;
         }
 
         /// <summary>True when no wall object on this floor lies on the same wall line and

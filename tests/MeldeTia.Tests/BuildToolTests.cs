@@ -139,8 +139,8 @@ namespace MeldeTia.Tests
             Drive.Click(At(165.3f, 9.6f));
             PlacedObject picture = objects.Objects[1];
             Assert.Equal(10f, picture.Position.z, 3);
-            // On an outer wall it faces away from the room.
-            Assert.Equal(Vector3.forward, picture.Facing);
+            // On the room's north wall it faces into the room.
+            Assert.Equal(-Vector3.forward, picture.Facing);
 
             Drive.Tap("tab");
             Drive.Click(At(167f, 7f));
