@@ -5,7 +5,7 @@ namespace MeldeTia
 {
     /// <summary>
     /// Places catalog objects on the grid (floors, ceilings, rooms) or along the nearest wall.
-    /// Wall objects face away from the building interior. Holding Shift places freely at the
+    /// Wall objects face into the building interior. Holding Shift places freely at the
     /// cursor spot; <b>R</b> rotates; Tab cycles the selected object.
     /// </summary>
     public class PlaceObjectTool : BuildTool, IPlacementPreview
